@@ -1,0 +1,3 @@
+namespace JalsaLor.Client.Core.Workspace;
+
+public enum ClientLayout { Phone, Compact, Desktop }

@@ -1,0 +1,4 @@
+namespace JalsaLor.Domain.Cloud;
+
+public sealed class CloudAlbumChangeRejectedException(string message)
+    : IOException(message);

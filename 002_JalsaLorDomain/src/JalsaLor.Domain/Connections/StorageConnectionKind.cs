@@ -1,0 +1,7 @@
+namespace JalsaLor.Domain.Connections;
+
+public enum StorageConnectionKind
+{
+    S3,
+    JalmeTorCloud
+}

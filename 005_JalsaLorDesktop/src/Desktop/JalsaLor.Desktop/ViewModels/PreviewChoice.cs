@@ -1,0 +1,5 @@
+using JalsaLor.Domain.Storage;
+
+namespace JalsaLor.Desktop.ViewModels;
+
+public sealed record PreviewChoice(Guid ConnectionId, ObjectEntry Entry, bool IsSelected);

@@ -1,0 +1,6 @@
+namespace JalsaLor.Desktop.Services;
+
+public interface IFileExplorer
+{
+    Task ShowAndSelectAsync(string path);
+}

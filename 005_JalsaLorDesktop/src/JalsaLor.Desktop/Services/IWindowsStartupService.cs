@@ -1,0 +1,8 @@
+namespace JalsaLor.Desktop.Services;
+
+public interface IWindowsStartupService
+{
+    bool IsEnabled();
+
+    void SetEnabled(bool enabled);
+}

@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace JalsaLor.Desktop.Views;
+
+public partial class TransfersView : UserControl
+{
+    public TransfersView() => InitializeComponent();
+}
