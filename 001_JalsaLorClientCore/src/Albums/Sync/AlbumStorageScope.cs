@@ -18,7 +18,7 @@ public static class AlbumStorageScope
             throw new ArgumentException("Некорректный адрес хранилища.", nameof(connection));
         }
 
-        if (connection.Kind == StorageConnectionKind.ManagedYandex && string.IsNullOrWhiteSpace(managedAccountId))
+        if (connection.Kind == StorageConnectionKind.JalmeTorCloud && string.IsNullOrWhiteSpace(managedAccountId))
         {
             throw new ArgumentException("Для облачного каталога нужен подтверждённый аккаунт.", nameof(managedAccountId));
         }

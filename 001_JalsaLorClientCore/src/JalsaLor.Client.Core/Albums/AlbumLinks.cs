@@ -1,5 +1,3 @@
-using JalsaLor.Domain.Albums;
-
 namespace JalsaLor.Client.Core.Albums;
 
 /// <summary>Обновляет ссылки альбомов после переименования или перемещения объектов.</summary>

@@ -5,10 +5,10 @@ public interface ICloudAlbumStorage
     Task<CloudAlbumCatalog> GetAlbumCatalogAsync(
         CancellationToken cancellationToken);
 
-    Task<CloudAlbumSnapshot> GetAlbumAsync(
+    Task<CloudAlbumSnapshot?> GetAlbumAsync(
         Guid albumId, CancellationToken cancellationToken);
 
-    Task<CloudAlbumSnapshot> ChangeAlbumAsync(
+    Task<CloudAlbumSnapshot?> ChangeAlbumAsync(
         Guid albumId, CloudAlbumChange change,
         CancellationToken cancellationToken);
 }

@@ -1,5 +1,3 @@
-using JalsaLor.Domain.Albums.Sync;
-
 namespace JalsaLor.Client.Core.Albums.Sync;
 
 /// <summary>

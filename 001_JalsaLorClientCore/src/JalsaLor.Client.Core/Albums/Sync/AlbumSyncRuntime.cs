@@ -12,8 +12,9 @@ public static class AlbumSyncPlanner
             ?? throw new InvalidOperationException("Album catalogue is unavailable for planning.");
         var badKeys = snapshot.Problems.Select(x => x.Key).ToHashSet(StringComparer.Ordinal);
         var own = snapshot.LocalEvents.Where(x => x.Envelope.DeviceId == deviceId && badKeys.Contains(x.Key)).OrderBy(x => x.Envelope.Sequence).ToArray();
-        var remote = snapshot.LocalEvents.Where(x => x.Envelope.DeviceId == deviceId && !badKeys.Contains(x.Key)).OrderBy(x => x.Envelope.Sequence).ToArray();
-        if (expectedBaseVersion is not null && !string.Equals(expectedBaseVersion, album.ProjectionVersion, StringComparison.Ordinal))
+        var remote = snapshot.LocalEvents.Where(x => x.Envelope.DeviceId != deviceId && !badKeys.Contains(x.Key)).OrderBy(x => x.Envelope.Sequence).ToArray();
+        var albumVersion = AlbumSyncPlan.FromMedia(album, album.Items).ProjectionVersion;
+        if (expectedBaseVersion is not null && !string.Equals(expectedBaseVersion, albumVersion, StringComparison.Ordinal))
             return AlbumSyncPlanResult.ConflictResult(new AlbumSyncConflictPlan(album, Array.Empty<AlbumSyncReconciliationOperation>(), own, string.Empty, expectedBaseVersion), null);
         if (own.Length == 0)
         {
@@ -21,16 +22,16 @@ public static class AlbumSyncPlanner
             return AlbumSyncPlanResult.Success(plan, null);
         }
         var current = Materialize([.. remote, .. own]);
-        var operations = own.Select(x => x.Envelope.Operation switch
+        var operations = own.SelectMany(x => x.Envelope.Operations).SelectMany(x => x.Kind switch
         {
-            AlbumSyncOperationKind.Create => new AlbumSyncReconciliationOperation(AlbumSyncOperationKind.Create, album.Id, album.Name),
-            AlbumSyncOperationKind.Rename => new AlbumSyncReconciliationOperation(AlbumSyncOperationKind.Rename, album.Id, album.Name),
-            AlbumSyncOperationKind.Upsert => new AlbumSyncReconciliationOperation(AlbumSyncOperationKind.Upsert, album.Id, album.Name, x.Key!, x.SourceObjectKey),
-            AlbumSyncOperationKind.Remove => new AlbumSyncReconciliationOperation(AlbumSyncOperationKind.Remove, album.Id, album.Name, x.Key!, x.SourceObjectKey),
-            AlbumSyncOperationKind.Delete => new AlbumSyncReconciliationOperation(AlbumSyncOperationKind.Delete, album.Id, album.Name),
+            AlbumSyncOperationKind.Create => [new AlbumSyncReconciliationOperation(AlbumSyncOperationKind.Create, album.Id, album.Name)],
+            AlbumSyncOperationKind.Rename => [new AlbumSyncReconciliationOperation(AlbumSyncOperationKind.Rename, album.Id, album.Name)],
+            AlbumSyncOperationKind.Upsert => (x.Items ?? []).Select(i => new AlbumSyncReconciliationOperation(AlbumSyncOperationKind.Upsert, album.Id, album.Name, i.Key, i.Key)),
+            AlbumSyncOperationKind.Remove => (x.Keys ?? []).Select(k => new AlbumSyncReconciliationOperation(AlbumSyncOperationKind.Remove, album.Id, album.Name, k, k)),
+            AlbumSyncOperationKind.Delete => [new AlbumSyncReconciliationOperation(AlbumSyncOperationKind.Delete, album.Id, album.Name)],
             _ => throw new InvalidOperationException()
         }).ToArray();
-        if (!string.Equals(album.ProjectionVersion, current.ProjectionVersion, StringComparison.Ordinal))
+        if (!string.Equals(albumVersion, current.ProjectionVersion, StringComparison.Ordinal))
         {
             return AlbumSyncPlanResult.ConflictResult(new AlbumSyncConflictPlan(album, operations, own, current.ProjectionVersion, Prepared: current, Remote: remote), current);
         }
@@ -57,17 +58,24 @@ public static class AlbumSyncPlanner
         var media = new Dictionary<string, AlbumSyncItem>(StringComparer.Ordinal);
         foreach (var item in events)
         {
-            switch (item.Envelope.Operation)
+            foreach (var operation in item.Envelope.Operations)
             {
-                case AlbumSyncOperationKind.Create:
-                case AlbumSyncOperationKind.Rename: album = new AlbumSyncProjection(item.Envelope.AggregateId, item.Envelope.DisplayName!); break;
-                case AlbumSyncOperationKind.Upsert:
-                    if (item.SourceObjectKey is null || item.SourceName is null || item.SourceSize is not > 0 || item.SourceLastModified is null || item.SourceETag is not { Length: > 0 }) throw new FormatException("ALBUM_SYNC_UNSOURCED_UPSERT");
-                    media[item.Key!] = new AlbumSyncItem(item.Key!, item.SourceName, item.SourceSize.Value, item.SourceLastModified.Value, item.SourceETag); break;
-                case AlbumSyncOperationKind.Remove: media.Remove(item.Key!); break;
-                case AlbumSyncOperationKind.Delete: album = null; media.Clear(); break;
+                switch (operation.Kind)
+                {
+                    case AlbumSyncOperationKind.Create:
+                    case AlbumSyncOperationKind.Rename: album = new AlbumSyncProjection(item.Envelope.AlbumId, operation.Name!, item.Envelope.CreatedAtUtc, false, [], []); break;
+                    case AlbumSyncOperationKind.Upsert:
+                        foreach (var source in operation.Items ?? [])
+                        {
+                            if (source.Size is not > 0 || source.LastModified is null || source.ETag is not { Length: > 0 }) throw new FormatException("ALBUM_SYNC_UNSOURCED_UPSERT");
+                            media[source.Key] = source;
+                        }
+                        break;
+                    case AlbumSyncOperationKind.Remove: foreach (var key in operation.Keys ?? []) media.Remove(key); break;
+                    case AlbumSyncOperationKind.Delete: album = null; media.Clear(); break;
+                }
             }
         }
-        return new AlbumSyncPlan(album ?? new AlbumSyncProjection(Guid.Empty, "Unknown album"), media.Values.OrderBy(m => m.Key));
+        return new AlbumSyncPlan(album ?? new AlbumSyncProjection(Guid.Empty, "Unknown album", default, false, [], []), media.Values.OrderBy(m => m.Key));
     }
 }

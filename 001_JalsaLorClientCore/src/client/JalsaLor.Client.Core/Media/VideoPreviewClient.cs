@@ -1,5 +1,4 @@
 using System.Text.Json;
-using JalsaLor.Domain.Naming;
 using JalsaLor.Domain.Storage;
 
 namespace JalsaLor.Client.Core.Media;
@@ -19,4 +18,17 @@ public sealed record VideoPreviewInfo(
     int Height);
 
 /// <summary>Which object to play and how it was chosen.</summary>
-public sealed record VideoPlaybackChoice(ObjectEntry Entry, string Quality, bool IsPreview);
+public sealed record VideoPlaybackChoice(ObjectEntry Entry, string Quality, bool IsPreview = false);
+
+/// <summary>A source video paired with its poster image; the manifest format of <c>*.poster.json</c>.</summary>
+public sealed record VideoPosterInfo(
+    string SourceKey,
+    long SourceSize,
+    string? SourceETag,
+    long? SourceModified,
+    string PosterKey,
+    long PosterSize,
+    string? PosterETag,
+    int Width,
+    int Height,
+    long RequestedTimeMs);

@@ -9,7 +9,7 @@ public interface IObjectStorage : IAsyncDisposable
 {
     Task<ObjectPage> ListAsync(ObjectListRequest request, CancellationToken cancellationToken = default);
 
-    Task<ObjectMetadata> GetMetadataAsync(string remoteKey, CancellationToken cancellationToken = default);
+    Task<ObjectMetadata?> GetMetadataAsync(string remoteKey, CancellationToken cancellationToken = default);
 
     Task<Stream> OpenReadAsync(string remoteKey, CancellationToken cancellationToken = default);
 

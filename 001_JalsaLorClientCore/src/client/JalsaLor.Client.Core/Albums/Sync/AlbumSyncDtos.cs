@@ -8,7 +8,7 @@ public sealed record AlbumSyncMergeResult([property: JsonPropertyName("albums")]
 
 public sealed record AlbumSyncEncodedEvent([property: JsonPropertyName("key")] string Key, [property: JsonPropertyName("bytes")] byte[] Bytes);
 
-public sealed record AlbumSyncTransaction([property: JsonPropertyName("id")] Guid Id, [property: JsonPropertyName("revision")] long Revision, [property: JsonPropertyName("scopeId")] string ScopeId, [property: JsonPropertyName("albumId")] Guid AlbumId, [property: JsonPropertyName("desiredAlbum")] MediaAlbum DesiredAlbum, [property: JsonPropertyName("events")] IReadOnlyList<AlbumSyncEncodedEvent> Events);
+public sealed record AlbumSyncTransaction([property: JsonPropertyName("id")] Guid Id, [property: JsonPropertyName("revision")] long Revision, [property: JsonPropertyName("scopeId")] string ScopeId, [property: JsonPropertyName("albumId")] Guid AlbumId, [property: JsonPropertyName("desiredAlbum")] MediaAlbum? DesiredAlbum, [property: JsonPropertyName("events")] IReadOnlyList<AlbumSyncEncodedEvent> Events);
 
 public sealed record AlbumSyncSource([property: JsonPropertyName("connectionId")] Guid ConnectionId, [property: JsonPropertyName("scopeId")] string ScopeId, [property: JsonPropertyName("name")] string Name);
 
