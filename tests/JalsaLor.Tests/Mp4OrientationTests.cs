@@ -6,12 +6,8 @@ using JalsaLor.Infrastructure.Demo;
 
 namespace JalsaLor.Tests;
 
-public sealed class Mp4OrientationTests : IDisposable
+public sealed class Mp4OrientationTests : TemporaryFolderTests
 {
-    private readonly string _directory = Directory.CreateTempSubdirectory("jalsalor-mp4-").FullName;
-
-    public void Dispose() => Directory.Delete(_directory, true);
-
     [Fact]
     public async Task TrackMatrixOfTheVideoTrackGivesItsRotation()
     {
@@ -21,7 +17,7 @@ public sealed class Mp4OrientationTests : IDisposable
 
         Assert.Equal(new VideoOrientation(90), await Mp4Orientation.ReadAsync(file.Length, ReaderOver(file), CancellationToken.None));
 
-        var storage = new DemoObjectStorage(_directory);
+        var storage = new DemoObjectStorage(Folder);
         await storage.UploadAsync("Videos/rotated.mp4", new MemoryStream(file));
         var opened = 0;
         await using var reader = new RemoteRandomAccessReader(_ => { opened++; return Task.FromResult<IObjectStorage>(storage); },
