@@ -36,7 +36,7 @@ public sealed record AlbumSyncOperation(
 /// <param name="SchemaVersion">Album sync document schema version.</param>
 /// <param name="Id">Event identifier.</param>
 /// <param name="DeviceId">Publishing device identifier.</param>
-/// <param name="Sequence">Monotonic sequence number for the device and album stream.</param>
+/// <param name="Sequence">Monotonic sequence number of the device within the storage scope (all its albums).</param>
 /// <param name="AlbumId">Album identifier.</param>
 /// <param name="CreatedAtUtc">Event creation time.</param>
 /// <param name="Parents">Event identifiers known by the publishing device.</param>
