@@ -6,8 +6,12 @@ using JalsaLor.Infrastructure.Demo;
 
 namespace JalsaLor.Tests;
 
-public sealed class Mp4OrientationTests : TemporaryFolderTests
+public sealed class Mp4OrientationTests : IDisposable
 {
+    private readonly TestFolder _folder = new();
+
+    public void Dispose() => _folder.Dispose();
+
     [Fact]
     public async Task TrackMatrixOfTheVideoTrackGivesItsRotation()
     {
@@ -17,7 +21,7 @@ public sealed class Mp4OrientationTests : TemporaryFolderTests
 
         Assert.Equal(new VideoOrientation(90), await Mp4Orientation.ReadAsync(file.Length, ReaderOver(file), CancellationToken.None));
 
-        var storage = new DemoObjectStorage(Folder);
+        var storage = new DemoObjectStorage(_folder.Path);
         await storage.UploadAsync("Videos/rotated.mp4", new MemoryStream(file));
         var opened = 0;
         await using var reader = new RemoteRandomAccessReader(_ => { opened++; return Task.FromResult<IObjectStorage>(storage); },

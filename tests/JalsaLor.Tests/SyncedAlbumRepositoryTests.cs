@@ -5,8 +5,9 @@ using JalsaLor.Infrastructure.Demo;
 
 namespace JalsaLor.Tests;
 
-public sealed class SyncedAlbumRepositoryTests : TemporaryFolderTests
+public sealed class SyncedAlbumRepositoryTests : IDisposable
 {
+    private readonly TestFolder _folder = new();
     private readonly StorageConnection _bucket = new()
     {
         Id = Guid.NewGuid(), Name = "Семейный bucket", Endpoint = "https://s3.example.com", Bucket = "family"
@@ -17,14 +18,14 @@ public sealed class SyncedAlbumRepositoryTests : TemporaryFolderTests
 
     public SyncedAlbumRepositoryTests()
     {
-        _sessions = new DemoStorageSessionProvider(new Connections(_bucket), Path.Combine(Folder, "storage"));
+        _sessions = new DemoStorageSessionProvider(new MemoryConnectionRepository(_bucket), _folder["storage"]);
         _source = new AlbumSyncSource(_bucket.Id, AlbumStorageScope.Identify(_bucket), _bucket.Name);
     }
 
-    public override void Dispose()
+    public void Dispose()
     {
         _devices.ForEach(device => device.Dispose());
-        base.Dispose();
+        _folder.Dispose();
     }
 
     [Fact]
@@ -103,8 +104,8 @@ public sealed class SyncedAlbumRepositoryTests : TemporaryFolderTests
 
     private SyncedAlbumRepository Device(string name, params AlbumSyncSource[] sources)
     {
-        var local = new FileAlbumRepository(Path.Combine(Folder, name, "albums.json"));
-        var device = new SyncedAlbumRepository(local, Path.Combine(Folder, name), () => sources, _sessions.OpenAsync, () => []);
+        var local = new FileAlbumRepository(Path.Combine(_folder.Path, name, "albums.json"));
+        var device = new SyncedAlbumRepository(local, _folder[name], () => sources, _sessions.OpenAsync, () => []);
         _devices.AddRange([device, local]);
         return device;
     }
@@ -118,18 +119,4 @@ public sealed class SyncedAlbumRepositoryTests : TemporaryFolderTests
 
     private static async Task<MediaAlbum> FindAsync(SyncedAlbumRepository device, Guid id)
         => (await device.ListAsync()).Single(album => album.Id == id);
-
-    /// <summary>The saved connections of the test: only the one bucket.</summary>
-    private sealed class Connections(StorageConnection bucket) : IConnectionRepository
-    {
-        public Task<IReadOnlyList<StorageConnection>> ListAsync(CancellationToken cancellationToken = default)
-            => Task.FromResult<IReadOnlyList<StorageConnection>>([bucket]);
-
-        public Task<StorageConnection?> GetAsync(Guid id, CancellationToken cancellationToken = default)
-            => Task.FromResult(id == bucket.Id ? bucket : null);
-
-        public Task SaveAsync(StorageConnection connection, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-
-        public Task DeleteAsync(Guid id, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-    }
 }
