@@ -1,5 +1,3 @@
-using Fsp;
-
 namespace JalsaLor.FileSystem;
 
 public sealed class JalsaLorFileSystemOptions

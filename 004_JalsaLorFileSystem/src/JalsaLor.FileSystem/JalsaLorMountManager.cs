@@ -93,6 +93,7 @@ public sealed class JalsaLorMountManager : IDriveMountManager
             drive.Host.Unmount();
             drive.Host.Dispose();
             drive.Stopping.Dispose();
+            drive.Storage.DisposeAsync().AsTask().GetAwaiter().GetResult();
         }
         _mounted.Clear();
     }

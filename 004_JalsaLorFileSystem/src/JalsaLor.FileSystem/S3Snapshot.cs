@@ -104,6 +104,11 @@ internal sealed class S3Snapshot
         lock (_gate)
         {
             var normalized = NormalizeWindowsPath(newWindowsPath);
+            if (_nodes.TryGetValue(normalized, out var existing) && !ReferenceEquals(existing, node))
+            {
+                throw new IOException("Объект с таким именем уже существует.");
+            }
+
             var separator = normalized.LastIndexOf('\\');
             var parentPath = separator <= 0 ? "\\" : normalized[..separator];
             if (!_nodes.TryGetValue(parentPath, out var parent) || !parent.IsDirectory)
