@@ -7,9 +7,9 @@ namespace JalsaLor.Tests;
 /// <summary>The mount manager over the demo session provider, joined as the demo start of the program joins them.</summary>
 public sealed class DriveMountTests : IDisposable
 {
-    private readonly string _data = Directory.CreateTempSubdirectory("jalsalor-mount-").FullName;
+    private readonly TestFolder _data = new();
 
-    public void Dispose() => Directory.Delete(_data, true);
+    public void Dispose() => _data.Dispose();
 
     [Fact]
     public async Task ConnectionMountsAsItsDriveLetterAndUnmounts()
@@ -50,29 +50,15 @@ public sealed class DriveMountTests : IDisposable
 
     private async Task<JalsaLorMountManager> StartAsync(params StorageConnection[] connections)
     {
-        var sessions = new DemoStorageSessionProvider(new Connections(connections), Path.Combine(_data, "Objects"));
+        var sessions = new DemoStorageSessionProvider(new MemoryConnectionRepository(connections), _data["Objects"]);
         foreach (var connection in connections)
         {
             await sessions.InitializeAsync(connection.Id);
         }
         return new JalsaLorMountManager(sessions, null, new JalsaLorFileSystemOptions
         {
-            CacheRootDirectory = Path.Combine(_data, "Cache"),
-            RecoveryRootDirectory = Path.Combine(_data, "Recovery")
+            CacheRootDirectory = _data["Cache"],
+            RecoveryRootDirectory = _data["Recovery"]
         });
-    }
-
-    /// <summary>A repository of fixed connections, in place of the Desktop's DemoConnectionRepository (WPF, not loadable here).</summary>
-    private sealed class Connections(StorageConnection[] items) : IConnectionRepository
-    {
-        public Task<IReadOnlyList<StorageConnection>> ListAsync(CancellationToken cancellationToken = default)
-            => Task.FromResult<IReadOnlyList<StorageConnection>>(items);
-
-        public Task<StorageConnection?> GetAsync(Guid id, CancellationToken cancellationToken = default)
-            => Task.FromResult(items.FirstOrDefault(item => item.Id == id));
-
-        public Task SaveAsync(StorageConnection connection, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-
-        public Task DeleteAsync(Guid id, CancellationToken cancellationToken = default) => throw new NotSupportedException();
     }
 }

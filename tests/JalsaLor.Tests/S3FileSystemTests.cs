@@ -9,20 +9,20 @@ public sealed class S3FileSystemTests : IDisposable
 {
     private const long Capacity = 1L << 30;
     private const int Success = FileSystemBase.STATUS_SUCCESS;
-    private readonly string _root = Directory.CreateTempSubdirectory("jalsalor-fs-").FullName;
+    private readonly TestFolder _root = new();
     private readonly DemoObjectStorage _storage;
     private readonly JalsaLorFileSystemOptions _options = new();
     private readonly CancellationTokenSource _stopping = new();
 
-    public S3FileSystemTests() => _storage = new DemoObjectStorage(Path.Combine(_root, "objects"));
+    public S3FileSystemTests() => _storage = new DemoObjectStorage(_root["objects"]);
 
-    private string CacheRoot => Path.Combine(_root, "cache");
-    private string RecoveryRoot => Path.Combine(_root, "recovery");
+    private string CacheRoot => _root["cache"];
+    private string RecoveryRoot => _root["recovery"];
 
     public void Dispose()
     {
         _stopping.Dispose();
-        Directory.Delete(_root, true);
+        _root.Dispose();
     }
 
     [Fact]
