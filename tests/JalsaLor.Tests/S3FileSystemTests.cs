@@ -42,7 +42,7 @@ public sealed class S3FileSystemTests : IDisposable
     }
 
     [Fact]
-    public async Task CreatedFileIsUploadedOnCloseThenRenamedAndDeleted()
+    public async Task CreatedFileIsUploadedOnCloseOverwrittenRenamedAndDeleted()
     {
         var fs = await MountAsync();
         var bytes = "Заметка на диске"u8.ToArray();
@@ -50,14 +50,21 @@ public sealed class S3FileSystemTests : IDisposable
         Assert.Equal(Success, fs.Create("\\Документы\\Заметка.txt", false, out var created, out _));
         fs.GetVolumeInfo(out var empty);
         Assert.Equal(("Демо", (ulong)Capacity), (empty.VolumeLabel, empty.TotalSize));
-        Assert.Equal(Success, fs.Write(created!, bytes, 0, out _, out var info));
-        Assert.Equal(bytes.Length, info.FileSize);
+        var draft = "Первый, более длинный черновик заметки"u8.ToArray();
+        Assert.Equal(Success, fs.Write(created!, draft, 0, out _, out var info));
+        Assert.Equal(draft.Length, info.FileSize);
         fs.Close(created!);
+        Assert.Equal(draft, await StoredAsync("Документы/Заметка.txt"));
+
+        var file = Open(fs, "\\Документы\\Заметка.txt");
+        Assert.Equal(Success, fs.Overwrite(file, out _));
+        fs.Write(file, bytes, 0, out _, out _);
+        fs.Close(file);
         Assert.Equal(bytes, await StoredAsync("Документы/Заметка.txt"));
         fs.GetVolumeInfo(out var written);
         Assert.Equal(empty.FreeSize - (ulong)bytes.Length, written.FreeSize);
 
-        var file = Open(fs, "\\Документы\\Заметка.txt");
+        file = Open(fs, "\\Документы\\Заметка.txt");
         Assert.Equal(Success, fs.Rename(file, "\\Документы\\Заметка.txt", "\\Фото\\Итог.txt", false));
         fs.Close(file);
         Assert.Null(await StoredAsync("Документы/Заметка.txt"));
