@@ -26,7 +26,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             });
     }
 
-    private async Task AddSelectionToAlbumAsync()
+    private async Task AddFilesToAlbumAsync()
     {
         if (SelectedConnection is null) return;
         var selection = SelectedFiles.Count > 0

@@ -74,6 +74,137 @@ public sealed partial class MediaRangeServer : IDisposable
         }
     }
 
+    private async Task ServeAsync(TcpClient client, CancellationToken cancellationToken)
+    {
+        try
+        {
+            using (client)
+            {
+                var stream = client.GetStream();
+                var headers = await ReadHeadersAsync(stream, cancellationToken).ConfigureAwait(false);
+                if (headers is null)
+                {
+                    return;
+                }
+
+                var lines = headers.Split("\r\n");
+                var request = lines[0].Split(' ');
+                var path = request.Length > 1 ? request[1].Split('?')[0] : string.Empty;
+                var segments = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
+                if (segments.Length != 2 || !_sources.TryGetValue(segments[0], out var source))
+                {
+                    await WriteHeadersAsync(stream, 404, 0, string.Empty, cancellationToken).ConfigureAwait(false);
+                    return;
+                }
+
+                var method = request[0];
+                if (method is not ("GET" or "HEAD"))
+                {
+                    await WriteHeadersAsync(stream, 405, 0, "Allow: GET, HEAD\r\n", cancellationToken).ConfigureAwait(false);
+                    return;
+                }
+
+                long size = source.Entry.Size;
+                long start = 0;
+                long end = size - 1;
+                var status = 200;
+                var range = lines.Skip(1)
+                    .FirstOrDefault(line => line.StartsWith("Range:", StringComparison.OrdinalIgnoreCase))?[6..].Trim();
+                if (range is not null)
+                {
+                    if (!TryParseRange(range, size, out start, out end))
+                    {
+                        await WriteHeadersAsync(stream, 416, 0, $"Content-Range: bytes */{size}\r\n", cancellationToken).ConfigureAwait(false);
+                        return;
+                    }
+                    status = 206;
+                }
+
+                long length = Math.Max(0, end - start + 1);
+                string extras = $"Content-Type: {ContentType(source.Entry.Key)}\r\nAccept-Ranges: bytes\r\n"
+                    + (status == 206 ? FormattableString.Invariant($"Content-Range: bytes {start}-{end}/{size}\r\n") : string.Empty);
+                await WriteHeadersAsync(stream, status, length, extras, cancellationToken).ConfigureAwait(false);
+                if (method == "HEAD" || length == 0)
+                {
+                    return;
+                }
+
+                var session = await _sessions.OpenAsync(source.Connection, cancellationToken).ConfigureAwait(false);
+                await using var storage = session.Storage;
+                for (long offset = start; offset <= end; )
+                {
+                    int chunk = (int)Math.Min(4 * 1024 * 1024, end - offset + 1);
+                    await using (var part = await storage.OpenReadRangeAsync(source.Entry.Key, offset, chunk, cancellationToken).ConfigureAwait(false))
+                    {
+                        await part.CopyToAsync(stream, cancellationToken).ConfigureAwait(false);
+                    }
+                    offset += chunk;
+                }
+            }
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            // The player closes connections it no longer needs; a failed range ends only this response.
+        }
+        finally
+        {
+            _clients.Release();
+        }
+    }
+
+    private static bool TryParseRange(string value, long size, out long start, out long end)
+    {
+        start = 0;
+        end = size - 1;
+        if (!value.StartsWith("bytes=", StringComparison.OrdinalIgnoreCase) || value.Contains(',', StringComparison.Ordinal))
+        {
+            return false;
+        }
+
+        var bounds = value[6..].Split('-', 2);
+        if (bounds.Length != 2)
+        {
+            return false;
+        }
+
+        if (bounds[0].Length == 0)
+        {
+            if (!long.TryParse(bounds[1], NumberStyles.None, CultureInfo.InvariantCulture, out var suffix) || suffix == 0)
+            {
+                return false;
+            }
+            start = Math.Max(0, size - suffix);
+            return size > 0;
+        }
+
+        if (!long.TryParse(bounds[0], NumberStyles.None, CultureInfo.InvariantCulture, out start) || start >= size)
+        {
+            return false;
+        }
+
+        if (bounds[1].Length > 0)
+        {
+            if (!long.TryParse(bounds[1], NumberStyles.None, CultureInfo.InvariantCulture, out end) || end < start)
+            {
+                return false;
+            }
+            end = Math.Min(end, size - 1);
+        }
+        return true;
+    }
+
+    private static string ContentType(string key) => Path.GetExtension(key).ToLowerInvariant() switch
+    {
+        ".mp4" or ".m4v" => "video/mp4",
+        ".mov" => "video/quicktime",
+        ".webm" => "video/webm",
+        ".mkv" => "video/x-matroska",
+        ".avi" => "video/x-msvideo",
+        ".wmv" => "video/x-ms-wmv",
+        ".mpeg" or ".mpg" => "video/mpeg",
+        _ => "application/octet-stream"
+    };
+
     private static async Task<string?> ReadHeadersAsync(NetworkStream stream, CancellationToken cancellationToken)
     {
         const int MaxHeaders = 16384;

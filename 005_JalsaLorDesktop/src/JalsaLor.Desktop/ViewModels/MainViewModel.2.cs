@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Extensions.Logging;
-using JalsaLor.Client.Core.FileSystem;
 using JalsaLor.Client.Core.Media;
 using JalsaLor.Desktop.Services;
 using JalsaLor.Domain.Connections;
@@ -70,48 +69,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (paths.Count == 0) return;
         await UploadFilesAsync(paths, true);
     }
-    private async Task UploadFilesAsync(IReadOnlyList<string> localPaths, bool mediaOnly)
-    {
-        var valid = localPaths
-            .Where(File.Exists)
-            .Where(path => !mediaOnly || IsMediaFile(path))
-            .ToArray();
-        if (valid.Length == 0) return;
-
-        await RunAsync(async () =>
-        {
-            ProgressIsIndeterminate = true;
-            ProgressValue = 0;
-            var session = await _sessions.OpenAsync(SelectedConnection.Id);
-            for (var index = 0; index < valid.Length; index++)
-            {
-                var path = valid[index];
-                ProgressText = $"Загружается {index + 1} из {valid.Length}: {Path.GetFileName(path)}";
-                var metrics = new TransferMetricsReporter(item => Dispatcher.CurrentDispatcher.Invoke(() =>
-                {
-                    UploadSpeed = item.Speed;
-                    UploadRemaining = item.Remaining;
-                }));
-                await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-                ProgressIsIndeterminate = false;
-                var progress = new Progress<long>(totalTransferred =>
-                    Dispatcher.CurrentDispatcher.Invoke(() => ProgressValue = stream.Length == 0 ? 0 : (double)totalTransferred / stream.Length * 100));
-                var progressWriter = new ThrottledProgressWriter(progress);
-                try
-                {
-                    await session.Storage.UploadAsync(
-                        new ObjectUploadRequest(RemotePath.Combine(CurrentPrefix, Path.GetFileName(path)), stream, Path.GetFileName(path), metrics.Report),
-                        _cancellation.Token);
-                }
-                finally
-                {
-                    await progressWriter.FlushAsync();
-                    Dispatcher.CurrentDispatcher.Invoke(ClearUploadSpeed);
-                }
-            }
-            await LoadObjectsAsync();
-        });
-    }
     private static bool IsMediaFile(string path) => new ObjectEntry(
         string.Empty,
         Path.GetFileName(path),
@@ -119,60 +76,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         0,
         null,
         null).IsMedia;
-    private async Task LoadThumbnailsAsync(Guid connectionId, ObjectEntry[] images, CancellationToken cancellationToken = default)
-    {
-        if (images.Length == 0) return;
-        await using var session = await _sessions.OpenAsync(connectionId, cancellationToken);
-        var updates = new ConcurrentBag<(string Key, string Path)>();
-        var awsItems = images
-            .Select(item => new { Item = item, ThumbnailPath = GetThumbnailPath(connectionId, item) })
-            .Where(item => !File.Exists(item.ThumbnailPath))
-            .Take(1000)
-            .ToArray();
-        try
-        {
-            if (awsItems.Length > 0)
-                await session.Storage.GenerateThumbnailsBatchAsync(
-                    new ThumbnailBatchRequest(awsItems.Select(item => new ObjectThumbnailRequest(item.Item.Key, item.ThumbnailPath)).ToArray(), 420, 85, 8, 32 * 1024 * 1024),
-                    items => items.Where(item => item.Success).ToList().ForEach(item => updates.Add((item.Key, item.LocalPath))),
-                    cancellationToken);
-        }
-        catch (ThumbnailBatchException exception)
-        {
-            foreach (var item in exception.CompletedItems.Where(item => item.Success))
-                updates.Add((item.Key, item.LocalPath));
-        }
-        catch (OperationCanceledException) { throw; }
-        catch (Exception exception)
-        {
-            _ = Dispatcher.CurrentDispatcher.BeginInvoke(() => RecordError(exception));
-        }
-        if (!updates.IsEmpty) _ = Dispatcher.CurrentDispatcher.BeginInvoke(() =>
-        {
-            foreach (var update in updates) UpdateThumbnail(update.Key, update.Path);
-        });
-        foreach (var item in images)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            var thumbnailPath = GetThumbnailPath(connectionId, item);
-            if (File.Exists(thumbnailPath)) { UpdateThumbnail(item.Key, thumbnailPath); continue; }
-            try
-            {
-                await using var response = await session.Storage.DownloadAsync(item.Key, cancellationToken);
-                await CreateThumbnailAsync(response.Content, thumbnailPath);
-                await Dispatcher.CurrentDispatcher.BeginInvoke(() => UpdateThumbnail(item.Key, thumbnailPath));
-            }
-            catch (OperationCanceledException)
-            {
-                throw;
-            }
-            catch (Exception exception)
-            {
-                System.Diagnostics.Debug.WriteLine("Unable to create thumbnail for " + item.Key + ": " + exception.Message);
-                await Dispatcher.CurrentDispatcher.BeginInvoke(() => RecordError(exception));
-            }
-        }
-    }
     private static string GetStableFileName(string value) => Convert.ToHexString(
         System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(value))).ToLowerInvariant();
     private string GetThumbnailPath(Guid connectionId, ObjectEntry entry) => Path.Combine(
@@ -382,6 +285,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (string.IsNullOrWhiteSpace(name) || name is "." or ".." or ".jalsalor" || name.IndexOfAny(['/', '\\']) >= 0)
             throw new InvalidOperationException("Имя не должно быть пустым или содержать / и \\.");
     }
+    private bool NewFolderNameAlreadyExists(string? name) =>
+        name is not null && Objects.Any(item => string.Equals(item.Name, name.Trim(), StringComparison.OrdinalIgnoreCase));
     private static async Task CopyDirectoryTreeAsync(IObjectStorage storage, string sourcePath, string destinationPath)
     {
         var sourcePrefix = RemotePath.NormalizeDirectory(sourcePath);
@@ -443,6 +348,37 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         StatusMessage = $"Кэш очищен: файлов {files}, освобождено {FormatBytes(deleted)}";
         return Task.CompletedTask;
     }
+    private void RefreshCacheInfo()
+    {
+        OnPropertyChanged(nameof(CacheUsageText));
+        OnPropertyChanged(nameof(LocalFreeSpaceText));
+    }
+    private string GetCacheUsageText()
+    {
+        long total = 0;
+        var files = 0;
+        try
+        {
+            if (Directory.Exists(CacheDirectory))
+                foreach (var file in Directory.EnumerateFiles(CacheDirectory, "*", SearchOption.AllDirectories))
+                    try { total += new FileInfo(file).Length; files++; } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
+        return $"Кэш занимает {FormatBytes(total)}, файлов: {files}";
+    }
+    private string GetLocalFreeSpaceText()
+    {
+        try
+        {
+            var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(DataDirectory))!);
+            return $"Свободно на диске {drive.Name.TrimEnd('\\')}: {FormatBytes(drive.AvailableFreeSpace)}";
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            return "Свободное место на диске неизвестно";
+        }
+    }
+    private static string FormatBytes(long bytes) => new ObjectEntry(string.Empty, string.Empty, false, bytes, null, null).SizeDisplay;
     private async Task MountDriveAsync()
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
@@ -490,6 +426,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
         finally { _activeOperations--; IsBusy = _activeOperations > 0; NotifyCommands(); }
     }
+    private async Task<T> BusyAsync<T>(string message, Func<Task<T>> action, CancellationToken cancellationToken = default)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var previous = StatusMessage;
+        StatusMessage = message;
+        try { return await action(); }
+        finally { if (StatusMessage == message) StatusMessage = previous; }
+    }
 
     private async Task RunForConnectionAsync(StorageConnection connection, Func<Task> action)
     {
@@ -500,4 +444,21 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     
     private bool HasConnection() => !IsBusy && !IsListing && SelectedConnection is not null;
     private bool HasFileSelection() => HasConnection() && SelectedObject is { IsDirectory: false };
+    private bool HasObjectSelection() => HasConnection() && SelectedObject is not null;
+    private bool CanPasteObject() => HasConnection() && _copiedObject is not null && _copiedFromConnectionId == SelectedConnection!.Id;
+    private bool CanSaveConnection() => !IsBusy
+        && !string.IsNullOrWhiteSpace(Name) && !string.IsNullOrWhiteSpace(Region) && !string.IsNullOrWhiteSpace(Bucket)
+        && !string.IsNullOrWhiteSpace(AccessKey) && (IsEditingConnection || SecretKey.Length > 0);
+    private bool CanConnectManagedCloud() => !IsManagedCloudConnecting
+        && !string.IsNullOrWhiteSpace(ManagedCloudApiUrl) && !string.IsNullOrWhiteSpace(ManagedCloudDeviceName);
+    private bool CanEditConnection() => SelectedConnection is { } connection && CanEditConnection(connection);
+    private bool CanEditConnection(StorageConnection connection) =>
+        !IsBusy && connection.Kind == StorageConnectionKind.S3 && !_mounts.IsMounted(connection.Id);
+    private bool CanMountDrive() => HasConnection() && !_mounts.IsMounted(SelectedConnection!.Id);
+    private bool CanUnmountDrive() => SelectedConnection is { } connection && _mounts.IsMounted(connection.Id);
+    private bool CanMountConnection(StorageConnection connection) => !IsBusy && !_mounts.IsMounted(connection.Id);
+    private bool CanUnmountConnection(StorageConnection connection) => !IsBusy && _mounts.IsMounted(connection.Id);
+    private bool CanUseConnection(StorageConnection connection) => !IsBusy;
+    private bool CanOpenMedia() => SelectedMediaObject is not null;
+    private bool CanMoveMedia() => SelectedTabIndex == 1 ? AlbumMembers.Count > 1 : MediaObjects.Count > 1;
 }

@@ -146,7 +146,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(S3SecretKeyHint));
     }
 
-    public VideoOrientation PreviewOrientation { get; private set; }
+    public VideoOrientation? PreviewOrientation { get; private set; }
 
     private async Task DownloadFileAsync(Guid connectionId, ObjectEntry entry, string destination)
     {
@@ -400,6 +400,17 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         UpdateRestartRequested?.Invoke(this, EventArgs.Empty);
     }
 
+    internal void ResetDiagnosticDesktopUpdate()
+    {
+        _desktopRelease = null;
+        IsDesktopUpdateReady = false;
+        IsDesktopUpdateBusy = false;
+        IsDesktopUpdateError = false;
+        DesktopUpdatePercent = 0;
+        DesktopUpdateStatus = "Проверяйте и устанавливайте новые версии прямо здесь.";
+        NotifyDesktopUpdateState();
+    }
+
     private void DisposeDesktopUpdates()
     {
         _desktopUpdateCancellation?.Cancel();
@@ -499,6 +510,33 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public string? PreviewVideoPath => IsPreviewVideo ? PreviewPath : null;
     public bool IsPreviewPlaceholder => !IsPreviewImage && !IsPreviewVideo;
     public string PreviewGlyph => PreviewEntry?.IconGlyph ?? "\uE8B9";
+    public IReadOnlyList<PreviewChoice> PreviewItems => SelectedTabIndex == 1
+        ? IsAlbumContentsOpen
+            ? AlbumMembers.Select(member => new PreviewChoice(member.Reference.ConnectionId, member.Entry, member == SelectedAlbumMember)).ToArray()
+            : []
+        : SelectedConnection is { } connection
+            ? MediaObjects.Select(entry => new PreviewChoice(connection.Id, entry, entry.Key == SelectedObject?.Key)).ToArray()
+            : [];
+    public string PreviewPositionText
+    {
+        get
+        {
+            var choices = PreviewItems;
+            var index = choices.ToList().FindIndex(item => item.IsSelected);
+            return index < 0 ? string.Empty : $"{index + 1} из {choices.Count}";
+        }
+    }
+    public string PreviewSourceText
+    {
+        get
+        {
+            if (PreviewEntry is not { } entry || PreviewConnectionId is not Guid connectionId) return string.Empty;
+            var connection = Connections.FirstOrDefault(item => item.Id == connectionId);
+            if (connection is null) return "Подключение удалено";
+            var separator = entry.Key.LastIndexOf('/');
+            return separator < 0 ? connection.Name : $"{connection.Name} · {entry.Key[..separator]}";
+        }
+    }
     public string SelectedConnectionName => SelectedConnection?.Name ?? "Выберите хранилище";
     public string SelectedConnectionLetter => SelectedConnection?.DriveLetter is { } letter ? $"{letter}:" : "—";
     public string SelectedConnectionKind =>

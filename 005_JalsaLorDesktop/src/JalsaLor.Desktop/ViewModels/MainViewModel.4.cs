@@ -12,7 +12,6 @@ using JalsaLor.Client.Core.Albums.Sync;
 using JalsaLor.Client.Core.Media;
 using JalsaLor.Client.Core.Workspace;
 using JalsaLor.Domain.Connections;
-using JalsaLor.Domain.Presentation;
 using JalsaLor.Domain.Sessions;
 using JalsaLor.Domain.Storage;
 
@@ -244,6 +243,19 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
+    public IEnumerable<StorageConnection> FilteredConnections => _diskFilter switch
+    {
+        "s3" => Connections.Where(connection => connection.Kind == StorageConnectionKind.S3),
+        "cloud" => Connections.Where(connection => connection.Kind == StorageConnectionKind.JalmeTorCloud),
+        _ => Connections
+    };
+
+    public void SetDiskFilter(string filter)
+    {
+        _diskFilter = filter;
+        OnPropertyChanged(nameof(FilteredConnections));
+    }
+
     async Task LoadFolderChildrenAsync(FolderNode node)
     {
         if (node.IsLoading || node.HasLoaded) return;
@@ -411,6 +423,22 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             if (File.Exists(temporary)) File.Delete(temporary);
         }
+    }
+
+    public AsyncRelayCommand PreviousPreviewCommand { get; private set; } = null!;
+    public AsyncRelayCommand NextPreviewCommand { get; private set; } = null!;
+    public AsyncRelayCommand OpenPreviewExternalCommand { get; private set; } = null!;
+    public AsyncRelayCommand RevealPreviewSourceCommand { get; private set; } = null!;
+    public AsyncRelayCommand ShowPreviewInExplorerCommand { get; private set; } = null!;
+
+    private void InitializePreviewChoices()
+    {
+        PreviousPreviewCommand = new AsyncRelayCommand(ShowPreviousPreview, CanShowPreviousPreview);
+        NextPreviewCommand = new AsyncRelayCommand(ShowNextPreview, CanShowNextPreview);
+        OpenPreviewExternalCommand = new AsyncRelayCommand(RunOpenPreviewExternal,
+            () => !IsPreviewLoading && HasPreviewSource && PreviewEntry is { IsDirectory: false } && PreviewConnectionId is not null);
+        RevealPreviewSourceCommand = new AsyncRelayCommand(RevealPreviewSourceAsync, CanRevealPreviewSource);
+        ShowPreviewInExplorerCommand = new AsyncRelayCommand(RunShowPreviewInExplorer, CanShowPreviewInExplorer);
     }
 
     private Task ShowPreviousPreview() => MovePreviewAsync(-1);

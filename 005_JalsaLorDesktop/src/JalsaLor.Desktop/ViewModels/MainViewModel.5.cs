@@ -7,12 +7,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
+using JalsaLor.Client.Core.Media;
 using JalsaLor.Client.Core.Workspace;
 using JalsaLor.Desktop.Services;
-using JalsaLor.Desktop.Settings;
-using JalsaLor.Domain.Accounts;
 using JalsaLor.Domain.Connections;
-using JalsaLor.Domain.Settings;
 using JalsaLor.Domain.Sessions;
 using JalsaLor.Domain.Storage;
 
@@ -62,7 +60,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                         {
                             await using (var source = await storage.OpenReadAsync(image.Key, cancellationToken))
                             {
-                                await Task.Run(() => ThumbnailGenerator.CreateDecoded(source, thumbnailPath), cancellationToken);
+                                await Task.Run(() => CreateThumbnailAsync(source, thumbnailPath), cancellationToken);
                             }
                         }
 
@@ -98,7 +96,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
-    private async Task NavigateToAsync(Guid connectionId, string prefix, bool recordHistory = true)
+    private async Task NavigateWorkspaceAsync(Guid connectionId, string prefix, bool pushHistory = true)
     {
         if (Connections.FirstOrDefault(item => item.Id == connectionId) is { } connection)
         {
@@ -109,7 +107,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
             CurrentPrefix = RemotePath.Normalize(prefix);
             SearchText = string.Empty;
-            if (recordHistory)
+            if (pushHistory)
             {
                 _history.Visit(new WorkspaceLocation(connectionId, CurrentPrefix));
             }
@@ -128,6 +126,93 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             }
             BackCommand.NotifyCanExecuteChanged();
             ForwardCommand.NotifyCanExecuteChanged();
+        }
+    }
+
+    private async Task LoadWorkspaceObjectsAsync(string? continuationToken)
+    {
+        if (SelectedConnection is not { } connection)
+        {
+            return;
+        }
+
+        _listingCancellation?.Cancel();
+        _listingCancellation?.Dispose();
+        _listingCancellation = new CancellationTokenSource();
+        var cancellationToken = _listingCancellation.Token;
+        var version = ++_listingVersion;
+        var prefix = CurrentPrefix;
+        _workspaceLocation = new WorkspaceLocation(connection.Id, prefix);
+        IsListing = true;
+        StatusMessage = continuationToken is null ? "Загружаем список файлов…" : "Загружаем следующую страницу…";
+        try
+        {
+            var opened = await _sessions.OpenAsync(connection.Id, cancellationToken);
+            ObjectPage page;
+            await using (var storage = opened.Storage)
+            {
+                page = await storage.ListAsync(new ObjectListRequest(prefix, continuationToken, ListPageSize, true), cancellationToken);
+            }
+
+            if (version != _listingVersion)
+            {
+                return;
+            }
+
+            var entries = page.Entries.Where(item => !VideoPreviewCatalog.IsInternal(item.Key)).ToArray();
+            var selectedKey = SelectedObject?.Key;
+            _updatingWorkspace = true;
+            try
+            {
+                if (continuationToken is null)
+                {
+                    Objects.Clear();
+                    MediaObjects.Clear();
+                    MediaFolders.Clear();
+                }
+
+                foreach (var item in entries)
+                {
+                    Objects.Add(item);
+                    if (item.IsDirectory)
+                    {
+                        MediaFolders.Add(item);
+                    }
+                    else if (item.IsMedia)
+                    {
+                        MediaObjects.Add(item);
+                    }
+                }
+            }
+            finally
+            {
+                _updatingWorkspace = false;
+            }
+
+            _continuationToken = page.HasMore ? page.ContinuationToken : null;
+            RebuildVisibleObjects();
+            if (continuationToken is null)
+            {
+                SelectedObject = Objects.FirstOrDefault(item => item.Key == selectedKey);
+                SelectedMediaObject = MediaObjects.FirstOrDefault(item => item.Key == SelectedMediaObject?.Key);
+            }
+
+            NotifyPreviewChoices();
+            OnPropertyChanged(nameof(MediaPositionText));
+            StatusMessage = _continuationToken is null
+                ? $"{FolderTitle}: {ObjectCountText}"
+                : $"{FolderTitle}: {ObjectCountText}, в папке есть ещё — загрузите следующую страницу";
+            _ = LoadThumbnailsAsync(entries.Where(item => item.IsImage).ToArray(), connection.Id, cancellationToken);
+        }
+        finally
+        {
+            if (version == _listingVersion)
+            {
+                IsListing = false;
+            }
+
+            OnPropertyChanged(nameof(HasNoObjects));
+            NotifyCommands();
         }
     }
 

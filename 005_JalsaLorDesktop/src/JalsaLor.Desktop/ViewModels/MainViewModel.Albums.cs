@@ -20,6 +20,7 @@ namespace JalsaLor.Desktop.ViewModels;
 public sealed partial class MainViewModel : ObservableObject, IDisposable
 {
     private IAlbumRepository? _albumRepository;
+    private JsonAlbumRepository? _localAlbumRepository;
     private AlbumCard? _selectedAlbum;
     private AlbumMember? _selectedAlbumMember;
     private CancellationTokenSource? _albumThumbnailCancellation;
@@ -36,7 +37,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private readonly ILogger<MainViewModel> _logger;
     private readonly JalsaLorFileSystemOptions _fileSystemOptions;
     private readonly IWindowsStartupService _windowsStartup;
-    private readonly IJalmeTorCloudConnector _cloudConnector;
+    private readonly IJalmeTorCloudConnector? _cloudConnector;
     private StorageConnection? _selectedConnection;
     private JalsaLor.Domain.Storage.ObjectEntry? _selectedObject;
     private bool _autoConnect;
@@ -50,9 +51,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private Guid? _copiedFromConnectionId;
     private bool _isCardView;
     private JalsaLor.Domain.Storage.ObjectEntry? _selectedMediaObject;
-    private string? _mediaPreviewPath;
-    private bool _isMediaPreviewOpen;
-    private bool _isMediaFolderNavigation;
     private bool _isManagedCloudConnecting;
     private CancellationTokenSource? _managedCloudCancellation;
     private bool _isDemoMode;
@@ -61,9 +59,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private bool _isAlbumContentsOpen;
     private Guid? _pendingAlbumId;
     private bool _isYandexConnectionForm;
-    private LocalOriginalIndex _localOriginals;
+    private LocalOriginalIndex? _localOriginals;
     private CancellationTokenSource? _desktopUpdateCancellation;
-    private DesktopUpdateRelease _desktopRelease;
+    private DesktopUpdateRelease? _desktopRelease;
     private bool _desktopUpdateBusy;
     private bool _desktopUpdateReady;
     private bool _desktopUpdateError;
@@ -72,7 +70,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private CancellationTokenSource? _previewCancellation;
     private MediaRangeServer? _rangeServer;
     private int _listingVersion;
-    private WorkspaceLocation _workspaceLocation;
+    private WorkspaceLocation? _workspaceLocation;
     private string? _previewPath;
     private string? _previewIdentity;
     private bool _isListing;
@@ -115,6 +113,114 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
+    public bool IsAlbumContentsOpen
+    {
+        get => _isAlbumContentsOpen;
+        set
+        {
+            if (!SetProperty(ref _isAlbumContentsOpen, value)) return;
+            OnPropertyChanged(nameof(AlbumPageTitle));
+            OnWorkspaceSelectionChanged();
+        }
+    }
+
+    public string AlbumSearchText
+    {
+        get => _albumSearchText;
+        set
+        {
+            if (!SetProperty(ref _albumSearchText, value)) return;
+            OnPropertyChanged(nameof(VisibleAlbums));
+            OnPropertyChanged(nameof(VisibleAlbumMembers));
+        }
+    }
+
+    public IEnumerable<AlbumCard> VisibleAlbums => AlbumSearchText.Trim() is { Length: > 0 } search
+        ? Albums.Where(album => album.Name.Contains(search, StringComparison.CurrentCultureIgnoreCase)).ToArray()
+        : Albums;
+    public IEnumerable<AlbumMember> VisibleAlbumMembers => AlbumSearchText.Trim() is { Length: > 0 } search
+        ? AlbumMembers.Where(member => member.Name.Contains(search, StringComparison.CurrentCultureIgnoreCase)).ToArray()
+        : AlbumMembers;
+    public string AlbumPageTitle => IsAlbumContentsOpen && SelectedAlbum is { } album ? album.Name : "Альбомы";
+    public bool IsPickingAlbumMedia => _pendingAlbumId is not null;
+    public string PendingAlbumText => _pendingAlbumId is { } pendingId && Albums.FirstOrDefault(album => album.Id == pendingId) is { } pending
+        ? $"Добавление в альбом «{pending.Name}»: выделите фото и видео и нажмите «Готово»"
+        : string.Empty;
+
+    public void ShowAllAlbums()
+    {
+        IsAlbumContentsOpen = false;
+        CloseMediaPreview();
+        OnPropertyChanged(nameof(AlbumPageTitle));
+        OnPropertyChanged(nameof(VisibleAlbums));
+        OnPropertyChanged(nameof(FolderTitle));
+    }
+
+    public void OpenSelectedAlbum()
+    {
+        if (SelectedAlbum is null) return;
+        AlbumSearchText = string.Empty;
+        IsAlbumContentsOpen = true;
+        OnPropertyChanged(nameof(AlbumPageTitle));
+        OnPropertyChanged(nameof(VisibleAlbumMembers));
+        SelectedAlbumMember = AlbumMembers.FirstOrDefault();
+        OnWorkspaceSelectionChanged();
+    }
+
+    public void BeginAddAlbumFiles()
+    {
+        if (SelectedAlbum?.Album is not { } album) return;
+        _pendingAlbumId = album.Id;
+        OnPropertyChanged(nameof(IsPickingAlbumMedia));
+        OnPropertyChanged(nameof(PendingAlbumText));
+        var connectionId = album.LocalConnectionId
+            ?? _albumSyncSources.FirstOrDefault(item => item.ScopeId == album.StorageScopeId)?.ConnectionId
+            ?? SelectedConnection?.Id;
+        CloseMediaPreview();
+        ShowWorkspacePage(0);
+        StatusMessage = $"Выберите фото и видео для альбома «{album.Name}» и нажмите «Готово»";
+        if (connectionId is { } id && (id != SelectedConnection?.Id || Objects.Count == 0))
+            _ = NavigateWorkspaceAsync(id, id == SelectedConnection?.Id ? CurrentPrefix : string.Empty);
+        AddToAlbumCommand.NotifyCanExecuteChanged();
+    }
+
+    public async void FinishAlbumSelection()
+    {
+        if (_pendingAlbumId is not { } albumId) return;
+        await RunAsync(AddFilesToAlbumAsync);
+        _pendingAlbumId = null;
+        OnPropertyChanged(nameof(IsPickingAlbumMedia));
+        OnPropertyChanged(nameof(PendingAlbumText));
+        ShowWorkspacePage(1);
+        SelectedAlbum = Albums.FirstOrDefault(album => album.Id == albumId) ?? SelectedAlbum;
+        OpenSelectedAlbum();
+    }
+
+    internal void ShowDiagnosticAlbums(string? mediaPreviewPath)
+    {
+        var cover = !string.IsNullOrWhiteSpace(mediaPreviewPath) && File.Exists(mediaPreviewPath) ? mediaPreviewPath : null;
+        var connectionId = Connections.FirstOrDefault()?.Id ?? Guid.Empty;
+        var connectionIds = Connections.Select(connection => connection.Id).ToHashSet();
+        Albums.Clear();
+        foreach (var (name, count) in new[] { ("Отпуск на море", 12), ("Семья", 7), ("Проекты", 3) })
+        {
+            var items = Enumerable.Range(1, count).Select(index => new MediaReference(
+                Guid.NewGuid(), connectionId, $"Photos/{name}/Кадр {index:00}.jpg", $"Кадр {index:00}.jpg",
+                2_508_118, DateTimeOffset.Now.AddDays(-index), "diagnostic")).ToArray();
+            var card = new AlbumCard(new MediaAlbum(Guid.NewGuid(), name, DateTimeOffset.Now.AddDays(-count), items) { LocalConnectionId = connectionId });
+            card.StorageName = AlbumStorageName(card.Album);
+            card.CoverPath = cover;
+            card.RefreshSources(connectionIds);
+            Albums.Add(card);
+        }
+        ShowWorkspacePage(1);
+        ShowAllAlbums();
+        SelectedAlbum = Albums[0];
+        foreach (var member in AlbumMembers)
+            member.ThumbnailPath = cover;
+        OnPropertyChanged(nameof(PreviewItems));
+    }
+
     public AlbumMember? SelectedAlbumMember
     {
         get => _selectedAlbumMember;
@@ -154,20 +260,20 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         else
         {
             _localAlbumRepository = new JsonAlbumRepository(Path.Combine(_dataDirectory, "albums.json"));
-            var syncedRepository = new SyncedAlbumRepository(_localAlbumRepository, _dataDirectory, () => _albumSyncSources, (id, cancellationToken) => BusyAsync("Открываем хранилище для синхронизации альбома…", () => _sessions.OpenAsync(id, cancellationToken), cancellationToken: cancellationToken), _cloudAlbumSyncSources);
+            var syncedRepository = new SyncedAlbumRepository(_localAlbumRepository, _dataDirectory, () => _albumSyncSources, (id, cancellationToken) => BusyAsync("Открываем хранилище для синхронизации альбома…", () => _sessions.OpenAsync(id, cancellationToken), cancellationToken: cancellationToken), () => _cloudAlbumSources);
             syncedRepository.LocalChanged += RequestAlbumSynchronization;
             _albumRepository = syncedRepository;
         }
         SynchronizeAlbumsCommand = new AsyncRelayCommand(SynchronizeAlbumsManuallyAsync);
-        CreateAlbumCommand = new AsyncRelayCommand(CreateAlbumAsync);
-        RenameAlbumCommand = new AsyncRelayCommand(RenameAlbumAsync, () => _selectedAlbum != null);
-        DeleteAlbumCommand = new AsyncRelayCommand(DeleteAlbumAsync, () => _selectedAlbum != null);
-        AddToAlbumCommand = new AsyncRelayCommand(AddFilesToAlbumAsync, () => !IsDemoMode && !_isManagedCloudConnecting && _selectedAlbum != null && SelectedFiles.Any(item => item.IsMedia && !item.IsFolder));
-        RemoveFromAlbumCommand = new AsyncRelayCommand(RemoveAlbumMemberAsync, () => _selectedAlbumMember != null);
-        DownloadPreviewCommand = new AsyncRelayCommand(DownloadPreviewAsync, () => !IsDemoMode && !_isManagedCloudConnecting && !IsPreviewLoading && !(PreviewEntry?.IsFolder ?? true) && HasPreviewSource);
-        CleanupAlbumLinksCommand = new AsyncRelayCommand(CleanupAlbumLinksAsync, () => !IsDemoMode && !_isManagedCloudConnecting && Albums.Any(album => album.HasMissingSources));
-        Albums.CollectionChanged += (_, _) => { OnPropertyChanged(nameof(HasAlbums)); OnPropertyChanged(nameof(HasNoAlbums)); OnPropertyChanged(nameof(AlbumCountText)); NotifyMissingAlbumLinks(); };
-        Connections.CollectionChanged += (_, _) => RefreshAlbumSources();
+        CreateAlbumCommand = new AsyncRelayCommand(RunCreateAlbum);
+        RenameAlbumCommand = new AsyncRelayCommand(RunRenameSelectedAlbum, () => _selectedAlbum != null);
+        DeleteAlbumCommand = new AsyncRelayCommand(RunDeleteSelectedAlbum, () => _selectedAlbum != null);
+        AddToAlbumCommand = new AsyncRelayCommand(RunAddFilesToSelectedAlbum, () => !IsDemoMode && !_isManagedCloudConnecting && _selectedAlbum != null && SelectedFiles.Any(item => item.IsMedia && !item.IsFolder));
+        RemoveFromAlbumCommand = new AsyncRelayCommand(RunRemoveSelectedAlbumMember, () => _selectedAlbumMember != null);
+        DownloadPreviewCommand = new AsyncRelayCommand(RunDownloadPreview, () => !IsDemoMode && !_isManagedCloudConnecting && !IsPreviewLoading && !(PreviewEntry?.IsFolder ?? true) && HasPreviewSource);
+        CleanupAlbumLinksCommand = new AsyncRelayCommand(RunCleanupMissingAlbumFiles, () => !IsDemoMode && !_isManagedCloudConnecting && Albums.Any(album => album.HasMissingSources));
+        Albums.CollectionChanged += OnAlbumsCollectionChanged;
+        Connections.CollectionChanged += OnConnectionsCollectionChanged;
         SelectedFiles.CollectionChanged += (_, _) => { AddToAlbumCommand.NotifyCanExecuteChanged(); NotifyPreviewChoices(); };
     }
 

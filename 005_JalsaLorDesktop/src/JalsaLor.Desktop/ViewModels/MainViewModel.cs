@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
@@ -7,11 +8,9 @@ using Microsoft.Extensions.Logging;
 using JalsaLor.Client.Core.Albums;
 using JalsaLor.Domain.Cloud;
 using JalsaLor.Domain.Connections;
-using JalsaLor.Domain.Drives;
 using JalsaLor.Domain.Sessions;
 using JalsaLor.Domain.Storage;
 using JalsaLor.Domain.Transfers;
-using JalsaLor.Desktop.Diagnostics;
 using JalsaLor.Desktop.Services;
 
 namespace JalsaLor.Desktop.ViewModels;
@@ -151,6 +150,23 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
+    public bool IsDemoMode
+    {
+        get => _isDemoMode;
+        set
+        {
+            if (!SetProperty(ref _isDemoMode, value)) return;
+            OnPropertyChanged(nameof(IsLiveMode));
+            NotifyDesktopUpdateState();
+            NotifyCommands();
+        }
+    }
+
+    /// <summary>Ordinary work with real storages: off in the offline demo, on in the interface preview.</summary>
+    public bool IsLiveMode => !IsDemoMode;
+
+    public bool IsEditingConnection => _editingConnectionId is not null;
+
     public string ConnectionFormTabTitle => IsEditingConnection ? "Редактировать S3" : "Добавить";
 
     public string SaveConnectionButtonText => IsEditingConnection ? "Сохранить изменения" : "Сохранить подключение";
@@ -253,6 +269,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
+    public bool HasManagedCloudCode => !string.IsNullOrEmpty(ManagedCloudUserCode);
+
     public string ManagedCloudActivationUrl
     {
         get => _managedCloudActivationUrl;
@@ -266,6 +284,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             if (SetProperty(ref _managedCloudStatus, value)) OnPropertyChanged(nameof(HasManagedCloudStatus));
         }
+    }
+
+    public bool HasManagedCloudStatus => !string.IsNullOrWhiteSpace(ManagedCloudStatus);
+
+    public bool IsManagedCloudError
+    {
+        get => _isManagedCloudError;
+        private set => SetProperty(ref _isManagedCloudError, value);
     }
 
     public bool IsManagedCloudConnecting
@@ -582,6 +608,115 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         return Task.CompletedTask;
     }
 
+    private Task OpenManagedCloudBrowserAsync()
+    {
+        if (_managedCloudVerificationUri is null) return Task.CompletedTask;
+        try
+        {
+            Process.Start(new ProcessStartInfo(_managedCloudVerificationUri.AbsoluteUri) { UseShellExecute = true });
+        }
+        catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or InvalidOperationException)
+        {
+            OperationFailed(_logger, exception.Message, exception);
+            ManagedCloudStatus = $"Не удалось открыть браузер. Откройте {ManagedCloudActivationUrl} и введите код {ManagedCloudUserCode}.";
+        }
+        return Task.CompletedTask;
+    }
+
+    private void NotifyManagedCloudPresentation()
+    {
+        OnPropertyChanged(nameof(HasManagedCloudCode));
+        OpenManagedCloudBrowserCommand?.NotifyCanExecuteChanged();
+    }
+
+    private void NotifyManagedCloudConnectionState()
+    {
+        OnPropertyChanged(nameof(HasManagedCloudConnection));
+        OnPropertyChanged(nameof(IsManagedCloudAvailable));
+        OpenManagedCloudConnectionCommand.NotifyCanExecuteChanged();
+        ConnectManagedCloudCommand.NotifyCanExecuteChanged();
+    }
+
+    private void NotifyConnectionFormState()
+    {
+        OnPropertyChanged(nameof(IsEditingConnection));
+        OnPropertyChanged(nameof(ConnectionFormTabTitle));
+        OnPropertyChanged(nameof(SaveConnectionButtonText));
+        OnPropertyChanged(nameof(IsConnectionChoiceVisible));
+        OnPropertyChanged(nameof(IsOwnS3FormVisible));
+        OnPropertyChanged(nameof(IsManagedCloudVisible));
+        SaveConnectionCommand.NotifyCanExecuteChanged();
+    }
+
+    internal void ShowDiagnosticCloudState(string state)
+    {
+        var waiting = state is "waiting" or "connected";
+        _managedCloudVerificationUri = waiting ? new Uri("https://home.cloud.example/device?code=JLSR-4821") : null;
+        ManagedCloudUserCode = waiting ? "JLSR-4821" : string.Empty;
+        ManagedCloudActivationUrl = waiting ? "https://home.cloud.example/device" : string.Empty;
+        IsManagedCloudConnecting = state is "requesting" or "waiting";
+        IsManagedCloudError = state == "error";
+        ManagedCloudStatus = state switch
+        {
+            "requesting" => "Запрашиваем одноразовый код…",
+            "waiting" => "Подтвердите устройство в открывшемся браузере. Приложение ждёт подтверждение.",
+            "error" => "Проверьте адрес сервера. Например: https://home.jalmetor.example",
+            "canceled" => "Подключение отменено.",
+            "connected" => "Подключено.",
+            _ => string.Empty
+        };
+        NotifyManagedCloudPresentation();
+    }
+
+    private bool ValidateConnectionForm()
+    {
+        var endpoint = Endpoint.Trim();
+        if (endpoint.Length == 0) return true;
+        if (!Uri.TryCreate(endpoint, UriKind.Absolute, out var uri)
+            || (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
+        {
+            _dialogs.ShowError("Адрес S3 должен быть полным адресом, например https://s3.example.com.");
+            return false;
+        }
+        return uri.Scheme == Uri.UriSchemeHttps || uri.IsLoopback || _dialogs.Confirm(
+            "Адрес использует http:// без шифрования: ключи и файлы будут передаваться открыто. Сохранить подключение?",
+            "Незащищённое подключение");
+    }
+
+    private char? ParseDriveLetter()
+    {
+        var value = DriveLetter.Trim().TrimEnd(':', '\\').Trim();
+        if (value.Length == 0) return null;
+        var letter = char.ToUpperInvariant(value[0]);
+        if (value.Length != 1 || letter is < 'D' or > 'Z')
+            throw new InvalidOperationException("Буква диска должна быть латинской буквой от D до Z, например S.");
+        return letter;
+    }
+
+    private void EnsureDriveLetterAvailable(char? letter, Guid connectionId)
+    {
+        if (letter is not { } value) return;
+        var owner = Connections.FirstOrDefault(item => item.Id != connectionId
+            && item.DriveLetter is { } used && char.ToUpperInvariant(used) == value);
+        if (owner is not null)
+            throw new InvalidOperationException($"Буква {value}: уже назначена подключению «{owner.Name}».");
+        if (_mounts.GetMountPoint(connectionId) is null && UsedWindowsDriveLetters().Contains(value))
+            throw new InvalidOperationException($"Буква {value}: уже занята диском Windows. Выберите другую букву.");
+    }
+
+    private char? FindAvailableDriveLetter()
+    {
+        var used = UsedWindowsDriveLetters();
+        foreach (var connection in Connections)
+            if (connection.DriveLetter is { } letter) used.Add(char.ToUpperInvariant(letter));
+        for (var letter = 'Z'; letter >= 'D'; letter--)
+            if (!used.Contains(letter)) return letter;
+        return null;
+    }
+
+    private static HashSet<char> UsedWindowsDriveLetters() =>
+        DriveInfo.GetDrives().Select(drive => char.ToUpperInvariant(drive.Name[0])).ToHashSet();
+
     private async Task BeginEditConnectionAsync()
     {
         var connection = SelectedConnection!;
@@ -651,5 +786,5 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _dialogs.ShowInformation($"Подключение успешно. Bucket доступен, получено объектов: {page.Entries.Count}.");
     }
 
-    private Task LoadObjectsAsync(string? continuationToken) => LoadWorkspaceObjectsAsync(continuationToken);
+    private Task LoadObjectsAsync(string? continuationToken = null) => LoadWorkspaceObjectsAsync(continuationToken);
 }

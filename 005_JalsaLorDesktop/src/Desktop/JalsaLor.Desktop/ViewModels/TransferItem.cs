@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Threading;
+using JalsaLor.Domain.Storage;
 
 namespace JalsaLor.Desktop.ViewModels;
 
@@ -29,6 +30,7 @@ public sealed class TransferItem : ObservableObject, IDisposable
     public bool CanCancel => State == "В процессе";
     public CancellationToken CancellationToken => _cancellation.Token;
     public double Percent => Total <= 0 ? 0 : Math.Clamp(_transferred * 100.0 / Total, 0, 100);
+    public string PercentDisplay => string.Format(CultureInfo.CurrentCulture, "{0:0}%", Percent);
     public string ProgressText => string.Format(CultureInfo.CurrentCulture, "{0:0.0} / {1:0.0} МБ", _transferred / 1048576.0, Total / 1048576.0);
     public string SpeedText => string.Format(CultureInfo.CurrentCulture, "{0:0.0} МБ/с", _transferred / Math.Max(1, (DateTimeOffset.UtcNow - _started).TotalSeconds) / 1048576.0);
 
@@ -36,9 +38,12 @@ public sealed class TransferItem : ObservableObject, IDisposable
     {
         _transferred = bytes;
         OnPropertyChanged(nameof(Percent));
+        OnPropertyChanged(nameof(PercentDisplay));
         OnPropertyChanged(nameof(ProgressText));
         OnPropertyChanged(nameof(SpeedText));
     }
+
+    public void UpdateProgress(TransferProgress progress) => Report(progress.TransferredBytes);
 
     public void Complete()
     {

@@ -5,10 +5,8 @@ using Forms = System.Windows.Forms;
 using WpfApplication = System.Windows.Application;
 using JalsaLor.Client.Core.Media;
 using JalsaLor.Desktop.Services;
-using JalsaLor.Desktop.ViewModels.Wizard;
 using JalsaLor.Domain.Connections;
 using JalsaLor.Domain.Storage;
-using JalsaLor.Storage;
 
 namespace JalsaLor.Desktop.ViewModels;
 
@@ -32,7 +30,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (SelectedConnection?.Id == connectionId && CurrentPrefix == currentPrefix)
             await LoadObjectsAsync();
     }
-    private async Task ShowPreviewAsync(ObjectEntry? item)
+    private async Task LoadSelectionPreviewAsync(ObjectEntry? item)
     {
         _previewCancellation?.Cancel();
         _previewCancellation?.Dispose();

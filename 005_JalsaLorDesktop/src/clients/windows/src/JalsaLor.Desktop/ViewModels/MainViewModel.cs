@@ -1,12 +1,9 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using JalsaLor.Client.Core.Albums.Sync;
-using JalsaLor.Client.Core.Devices;
 using System.Windows;
 using JalsaLor.Client.Core;
 using JalsaLor.Client.Core.Albums;
-using JalsaLor.Client.Core.Cloud;
-using JalsaLor.Client.Core.Sync;
-using JalsaLor.Domain.Albums;
 using JalsaLor.Domain.Connections;
 using JalsaLor.Domain.Sessions;
 using JalsaLor.Domain.Cloud;
@@ -17,8 +14,6 @@ using JalsaLor.Desktop.Services;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using System.IO.Packaging;
-using PreviewWorkspaceKind = JalsaLor.Client.Core.Workspace.PreviewWorkspaceKind;
-using PreviewWorkspaceStatus = JalsaLor.Client.Core.Workspace.PreviewWorkspaceStatus;
 using JalsaLor.Client.Core.Workspace;
 
 namespace JalsaLor.Desktop.ViewModels;
@@ -36,14 +31,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private void UpdateAlbumSyncSources()
     {
         _albumSyncSources = [.. Connections
-            .Where(item => item.Kind == JalsaLor.Domain.Connections.StorageConnectionKind.S3Compatible &&
+            .Where(item => item.Kind == JalsaLor.Domain.Connections.StorageConnectionKind.S3 &&
                 Uri.TryCreate(item.Endpoint, UriKind.Absolute, out var endpoint) && endpoint.Scheme == Uri.UriSchemeHttps)
             .Select(item => new AlbumSyncSource(
                 item.Id,
                 AlbumStorageScope.Identify(item),
                 item.Name))];
         _cloudAlbumSources = [.. Connections
-            .Where(item => item.Kind == JalsaLor.Domain.Connections.StorageConnectionKind.ZeroTrustCloud)
+            .Where(item => item.Kind == JalsaLor.Domain.Connections.StorageConnectionKind.JalmeTorCloud)
             .Select(item => new CloudAlbumSyncSource(item.Id, item.Endpoint, item.Name))];
         RequestAlbumSynchronization();
     }
@@ -124,6 +119,28 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             _albumSyncCancellation.Dispose();
             _albumSyncSignal.Dispose();
         }, TaskScheduler.Default);
+    }
+
+    public void Dispose()
+    {
+        DisposeAlbumSynchronization();
+        DisposeDesktopUpdates();
+        _previewCancellation?.Cancel();
+        _previewCancellation?.Dispose();
+        _listingCancellation?.Cancel();
+        _listingCancellation?.Dispose();
+        _managedCloudCancellation?.Cancel();
+        _managedCloudCancellation?.Dispose();
+        _albumThumbnailCancellation?.Cancel();
+        _albumThumbnailCancellation?.Dispose();
+        _rangeServer?.Dispose();
+        foreach (var transfer in Transfers)
+        {
+            transfer.Cancel();
+            transfer.Dispose();
+        }
+        _thumbnailGeneration.Dispose();
+        GC.SuppressFinalize(this);
     }
 
     private readonly SemaphoreSlim _thumbnailGeneration = new(1, 1);
@@ -266,6 +283,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public AsyncRelayCommand OpenManagedCloudConnectionCommand { get; }
     public AsyncRelayCommand ConnectManagedCloudCommand { get; }
     public AsyncRelayCommand CancelManagedCloudCommand { get; }
+    public AsyncRelayCommand OpenManagedCloudBrowserCommand { get; }
     public AsyncRelayCommand EditConnectionCommand { get; }
     public AsyncRelayCommand ToggleAutoConnectCommand { get; }
     public AsyncRelayCommand DeleteConnectionCommand { get; }
@@ -302,6 +320,49 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public AsyncRelayCommand PreviousMediaCommand { get; }
     public AsyncRelayCommand NextMediaCommand { get; }
     public AsyncRelayCommand UploadMediaCommand { get; }
+
+    private void NotifyCommands()
+    {
+        SaveConnectionCommand.NotifyCanExecuteChanged();
+        ConnectManagedCloudCommand.NotifyCanExecuteChanged();
+        EditConnectionCommand.NotifyCanExecuteChanged();
+        ToggleAutoConnectCommand.NotifyCanExecuteChanged();
+        DeleteConnectionCommand.NotifyCanExecuteChanged();
+        TestConnectionCommand.NotifyCanExecuteChanged();
+        RefreshCommand.NotifyCanExecuteChanged();
+        NextPageCommand.NotifyCanExecuteChanged();
+        GoUpCommand.NotifyCanExecuteChanged();
+        OpenSelectedCommand.NotifyCanExecuteChanged();
+        UploadCommand.NotifyCanExecuteChanged();
+        DownloadCommand.NotifyCanExecuteChanged();
+        DeleteObjectCommand.NotifyCanExecuteChanged();
+        CopyObjectCommand.NotifyCanExecuteChanged();
+        PasteObjectCommand.NotifyCanExecuteChanged();
+        RenameObjectCommand.NotifyCanExecuteChanged();
+        CreateFolderCommand.NotifyCanExecuteChanged();
+        MountDriveCommand.NotifyCanExecuteChanged();
+        UnmountDriveCommand.NotifyCanExecuteChanged();
+        OpenDriveCommand.NotifyCanExecuteChanged();
+        CardMountDriveCommand.NotifyCanExecuteChanged();
+        CardUnmountDriveCommand.NotifyCanExecuteChanged();
+        CardEditConnectionCommand.NotifyCanExecuteChanged();
+        CardToggleAutoConnectCommand.NotifyCanExecuteChanged();
+        CardDeleteConnectionCommand.NotifyCanExecuteChanged();
+        OpenMediaCommand.NotifyCanExecuteChanged();
+        NavigateBreadcrumbCommand.NotifyCanExecuteChanged();
+        RefreshMediaCommand.NotifyCanExecuteChanged();
+        PreviousMediaCommand.NotifyCanExecuteChanged();
+        NextMediaCommand.NotifyCanExecuteChanged();
+        UploadMediaCommand.NotifyCanExecuteChanged();
+        UseYandexCloudCommand?.NotifyCanExecuteChanged();
+        UseCustomS3Command?.NotifyCanExecuteChanged();
+        OpenExternalCommand?.NotifyCanExecuteChanged();
+        OpenLargePreviewCommand?.NotifyCanExecuteChanged();
+        AddToAlbumCommand?.NotifyCanExecuteChanged();
+        DownloadPreviewCommand?.NotifyCanExecuteChanged();
+        CleanupAlbumLinksCommand?.NotifyCanExecuteChanged();
+        InstallDesktopUpdateCommand?.NotifyCanExecuteChanged();
+    }
     public StorageConnection? SelectedConnection
     {
         get => _selectedConnection;
