@@ -393,6 +393,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
         OnPropertyChanged(nameof(DriveStatus));
         OnPropertyChanged(nameof(MountedConnectionIds));
+        OnPropertyChanged(nameof(FilteredConnections));
         StatusMessage = "Диск " + driveLetter + " подключён с полным доступом";
         _dialogs.ShowInformation(
             "Диск " + driveLetter + " подключён. Его можно открыть в Проводнике.");
@@ -403,6 +404,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         await _mounts.UnmountAsync(connection.Id);
         OnPropertyChanged(nameof(DriveStatus));
         OnPropertyChanged(nameof(MountedConnectionIds));
+        OnPropertyChanged(nameof(FilteredConnections));
         StatusMessage = "Диск отключён";
     }
     private Task OpenDriveAsync()
