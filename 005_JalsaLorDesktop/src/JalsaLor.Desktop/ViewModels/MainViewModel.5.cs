@@ -195,6 +195,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             {
                 SelectedObject = Objects.FirstOrDefault(item => item.Key == selectedKey);
                 SelectedMediaObject = MediaObjects.FirstOrDefault(item => item.Key == SelectedMediaObject?.Key);
+                _history.Visit(_workspaceLocation);
+                BackCommand.NotifyCanExecuteChanged();
+                ForwardCommand.NotifyCanExecuteChanged();
             }
 
             NotifyPreviewChoices();
