@@ -357,6 +357,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(PreviewVideoPath));
         OnPropertyChanged(nameof(IsPreviewPlaceholder));
         OnPropertyChanged(nameof(PreviewGlyph));
+        OnPropertyChanged(nameof(PreviewOrientation));
     }
 
     private async Task OpenLargePreviewAsync(ObjectEntry item)
