@@ -394,6 +394,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(DriveStatus));
         OnPropertyChanged(nameof(MountedConnectionIds));
         OnPropertyChanged(nameof(FilteredConnections));
+        OnPropertyChanged(nameof(MountStatusText));
         StatusMessage = "Диск " + driveLetter + " подключён с полным доступом";
         _dialogs.ShowInformation(
             "Диск " + driveLetter + " подключён. Его можно открыть в Проводнике.");
@@ -405,6 +406,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(DriveStatus));
         OnPropertyChanged(nameof(MountedConnectionIds));
         OnPropertyChanged(nameof(FilteredConnections));
+        OnPropertyChanged(nameof(MountStatusText));
         StatusMessage = "Диск отключён";
     }
     private Task OpenDriveAsync()

@@ -343,6 +343,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         OnPropertyChanged(nameof(DriveStatus));
         OnPropertyChanged(nameof(MountedConnectionIds));
+        OnPropertyChanged(nameof(MountStatusText));
         RefreshCacheInfo();
         try
         {
