@@ -393,7 +393,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
         OnPropertyChanged(nameof(DriveStatus));
         OnPropertyChanged(nameof(MountedConnectionIds));
-        OnPropertyChanged(nameof(FilteredConnections));
         OnPropertyChanged(nameof(MountStatusText));
         StatusMessage = "Диск " + driveLetter + " подключён с полным доступом";
         _dialogs.ShowInformation(
@@ -405,7 +404,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         await _mounts.UnmountAsync(connection.Id);
         OnPropertyChanged(nameof(DriveStatus));
         OnPropertyChanged(nameof(MountedConnectionIds));
-        OnPropertyChanged(nameof(FilteredConnections));
         OnPropertyChanged(nameof(MountStatusText));
         StatusMessage = "Диск отключён";
     }

@@ -245,7 +245,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     public IEnumerable<StorageConnection> FilteredConnections => _diskFilter switch
     {
-        "mounted" => Connections.Where(connection => _mounts.IsMounted(connection.Id)),
         "s3" => Connections.Where(connection => connection.Kind == StorageConnectionKind.S3),
         "cloud" => Connections.Where(connection => connection.Kind == StorageConnectionKind.JalmeTorCloud),
         _ => Connections
