@@ -282,6 +282,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (_albumRepository == null) return;
         var selectedId = SelectedAlbum?.Id;
         var albums = await _albumRepository.ListAsync();
+        var wasOpen = IsAlbumContentsOpen;
         Albums.Clear();
         foreach (var album in albums.OrderBy(album => album.Name, StringComparer.OrdinalIgnoreCase))
         {
@@ -297,6 +298,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             Albums.Add(card);
         }
         SelectedAlbum = Albums.FirstOrDefault(album => album.Id == selectedId) ?? Albums.FirstOrDefault();
+        if (wasOpen && SelectedAlbum?.Id == selectedId) IsAlbumContentsOpen = true;
         if (_pendingAlbumId is { } pendingId && Albums.All(album => album.Id != pendingId)) { _pendingAlbumId = null; OnPropertyChanged(nameof(IsPickingAlbumMedia)); OnPropertyChanged(nameof(PendingAlbumText)); }
     }
 
