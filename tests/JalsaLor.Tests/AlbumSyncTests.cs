@@ -113,9 +113,10 @@ public sealed class AlbumSyncTests
         var stale = AlbumSyncPlanner.Plan(new AlbumSyncPlanningSnapshot(album, [projection], [], [created], media), device, "old");
         Assert.Equal("old", stale.Conflict!.ExpectedBaseVersion);
 
-        // An own event the catalogue did not accept: removing b.jpg and adding c.jpg.
+        // A pending own event the catalogue does not hold yet: removing b.jpg and adding c.jpg. One the merge rejected is left out.
         var own = Event(device, 1, album, [created], new(AlbumSyncOperationKind.Remove, Keys: ["b.jpg"]), new(AlbumSyncOperationKind.Upsert, Items: [Item("c.jpg")]));
-        var planned = AlbumSyncPlanner.Plan(new AlbumSyncPlanningSnapshot(album, [projection], [new AlbumSyncProblem(own.Key, "rejected")], [created, own], media), device, null);
+        Assert.Null(AlbumSyncPlanner.Plan(new AlbumSyncPlanningSnapshot(album, [projection], [new AlbumSyncProblem(own.Key, "rejected")], [created, own], media), device, null).Conflict);
+        var planned = AlbumSyncPlanner.Plan(new AlbumSyncPlanningSnapshot(album, [projection], [], [created, own], media), device, null);
         var conflict = planned.Conflict!;
         Assert.Equal([(AlbumSyncOperationKind.Remove, "b.jpg"), (AlbumSyncOperationKind.Upsert, "c.jpg")], conflict.Operations.Select(op => (op.Kind, op.Key!)));
         Assert.Equal(["a.jpg", "c.jpg"], conflict.Prepared!.Media.Select(item => item.Key));

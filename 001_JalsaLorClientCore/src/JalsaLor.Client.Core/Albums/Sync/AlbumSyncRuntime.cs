@@ -11,7 +11,7 @@ public static class AlbumSyncPlanner
         var album = snapshot.Projections.SingleOrDefault(x => x.Id == snapshot.AlbumId)
             ?? throw new InvalidOperationException("Album catalogue is unavailable for planning.");
         var badKeys = snapshot.Problems.Select(x => x.Key).ToHashSet(StringComparer.Ordinal);
-        var own = snapshot.LocalEvents.Where(x => x.Envelope.DeviceId == deviceId && badKeys.Contains(x.Key)).OrderBy(x => x.Envelope.Sequence).ToArray();
+        var own = snapshot.LocalEvents.Where(x => x.Envelope.DeviceId == deviceId && !badKeys.Contains(x.Key)).OrderBy(x => x.Envelope.Sequence).ToArray();
         var remote = snapshot.LocalEvents.Where(x => x.Envelope.DeviceId != deviceId && !badKeys.Contains(x.Key)).OrderBy(x => x.Envelope.Sequence).ToArray();
         var albumVersion = AlbumSyncPlan.FromMedia(album, album.Items).ProjectionVersion;
         if (expectedBaseVersion is not null && !string.Equals(expectedBaseVersion, albumVersion, StringComparison.Ordinal))
