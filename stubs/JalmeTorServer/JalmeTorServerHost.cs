@@ -50,7 +50,7 @@ public static class JalmeTorServerHost
         cloud.MapPost("/objects/move", (TransferRequest request) => store.Copy(request.SourceKey, request.DestinationKey, move: true));
         cloud.MapPost("/folders", (KeyRequest request) => store.CreateFolder(request.Key));
         cloud.MapGet("/album-sync", store.Catalog);
-        cloud.MapGet("/albums/{id:guid}", (Guid id) => store.GetAlbum(id));
+        cloud.MapGet("/album-sync/{id:guid}", (Guid id) => store.GetAlbum(id));
         cloud.MapPut("/album-sync/{id:guid}", (Guid id, AlbumChange change) => store.ChangeAlbum(id, change));
         return app;
     }

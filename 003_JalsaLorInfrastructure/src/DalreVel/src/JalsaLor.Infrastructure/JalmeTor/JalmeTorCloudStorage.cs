@@ -39,7 +39,7 @@ public sealed class JalmeTorCloudStorage : IObjectStorage, IAsyncDisposable, ICl
 
     public async Task<CloudAlbumSnapshot?> GetAlbumAsync(Guid albumId, CancellationToken cancellationToken)
     {
-        var uri = JalmeTorCloudConnector.BuildUri(_apiBaseUri, $"/api/v1/cloud-storage/albums/{albumId:D}");
+        var uri = JalmeTorCloudConnector.BuildUri(_apiBaseUri, $"{AlbumPath}/{albumId:D}");
         using var response = await SendAsync(() => new HttpRequestMessage(HttpMethod.Get, uri), cancellationToken).ConfigureAwait(false);
         return await ReadAlbumAsync(response, cancellationToken).ConfigureAwait(false);
     }
