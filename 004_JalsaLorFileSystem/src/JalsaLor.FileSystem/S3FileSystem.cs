@@ -38,7 +38,15 @@ internal sealed class S3FileSystem(
         var status = CheckTarget(fileName, null, out _);
         if (status < 0) return status;
         var node = snapshot.Add(fileName, isDirectory);
-        Wait(isDirectory ? storage.CreateDirectoryAsync(node.RemoteKey, stopping) : storage.UploadAsync(node.RemoteKey, Stream.Null, null, null, stopping));
+        try
+        {
+            Wait(isDirectory ? storage.CreateDirectoryAsync(node.RemoteKey, stopping) : storage.UploadAsync(node.RemoteKey, Stream.Null, null, null, stopping));
+        }
+        catch (Exception)
+        {
+            snapshot.Remove(node);
+            throw;
+        }
         var file = OpenNode(node);
         if (!isDirectory) file.CachePath = CreateEmpty(LocalPath(cacheRoot, node));
         fileNode = file;
@@ -94,14 +102,16 @@ internal sealed class S3FileSystem(
         var node = ((OpenFile)fileNode).Node;
         if (newFileName.StartsWith(node.WindowsPath + "\\", StringComparison.OrdinalIgnoreCase)) return STATUS_OBJECT_NAME_INVALID;
         var status = CheckTarget(newFileName, node, out var parent);
+        S3Node? replaced = null;
         if (status == STATUS_OBJECT_NAME_COLLISION && replaceIfExists && !node.IsDirectory
-            && snapshot.TryGetNode(newFileName, out var replaced) && !replaced.IsDirectory)
+            && snapshot.TryGetNode(newFileName, out var existing) && !existing.IsDirectory)
         {
-            snapshot.Remove(replaced);
+            replaced = existing;
             status = STATUS_SUCCESS;
         }
         if (status < 0) return status;
         Wait(MoveAsync(node, RemotePath.Combine(parent!.RemoteKey, NameOf(newFileName))));
+        if (replaced is not null) snapshot.Remove(replaced);
         snapshot.Rename(node, newFileName);
         return STATUS_SUCCESS;
     }

@@ -190,6 +190,10 @@ internal sealed class S3Snapshot
             var changes = new List<S3SnapshotChange>();
             lock (_gate)
             {
+                if (!_nodes.TryGetValue(directory.WindowsPath, out var listedDirectory) || !ReferenceEquals(listedDirectory, directory))
+                {
+                    return [];
+                }
                 foreach (var current in directory.Children.Values.ToArray())
                 {
                     if (!remoteEntries.TryGetValue(current.Name, out var remote) || remote.IsDirectory != current.IsDirectory)
