@@ -71,15 +71,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         var references = media.Select(item => new MediaReference(
             Guid.NewGuid(), SelectedConnection!.Id, item.Key, item.Name, item.Size, item.LastModified, item.ETag));
-        await _albumRepository.SaveAsync(album with
-        {
-            Items = album.Items
-                .Concat(references)
-                .DistinctBy(item => (item.ConnectionId, item.Key))
-                .ToArray()
-        }, default);
+        var items = album.Items
+            .Concat(references)
+            .DistinctBy(item => (item.ConnectionId, item.Key))
+            .ToArray();
+        await _albumRepository.SaveAsync(album with { Items = items }, default);
         await LoadAlbumsAsync();
-        StatusMessage = $"Добавлено в альбом «{album.Name}»: {media.Length}";
+        StatusMessage = $"Добавлено в альбом «{album.Name}»: {items.Length - album.Items.Count}";
     }
 
     private async Task CreateAlbumAsync()

@@ -344,11 +344,18 @@ public partial class App : Wpf::Application, IDisposable
         }
         catch (Exception exception)
         {
-            var logDirectory = Path.Combine(dataDirectory, "Logs");
-            Directory.CreateDirectory(logDirectory);
-            await File.AppendAllTextAsync(
-                Path.Combine(logDirectory, "startup-errors.log"),
-                $"{DateTimeOffset.Now:O}{Environment.NewLine}{exception}{Environment.NewLine}{Environment.NewLine}");
+            try
+            {
+                var logDirectory = Path.Combine(dataDirectory, "Logs");
+                Directory.CreateDirectory(logDirectory);
+                await File.AppendAllTextAsync(
+                    Path.Combine(logDirectory, "startup-errors.log"),
+                    $"{DateTimeOffset.Now:O}{Environment.NewLine}{exception}{Environment.NewLine}{Environment.NewLine}");
+            }
+            catch (Exception logException) when (logException is IOException or UnauthorizedAccessException)
+            {
+                // The startup error is still shown below.
+            }
 
             if (headlessDiagnostic || uiDiagnostic)
             {
