@@ -354,7 +354,7 @@ public partial class App : Wpf::Application, IDisposable
             }
             catch (Exception logException) when (logException is IOException or UnauthorizedAccessException)
             {
-                // The startup error is still shown below.
+                // The startup error is still handled below.
             }
 
             if (headlessDiagnostic || uiDiagnostic)
