@@ -38,7 +38,7 @@ public sealed class Mp4OrientationTests : IDisposable
         Assert.Null(await Mp4Orientation.ReadAsync(file.Length, ReaderOver(file), CancellationToken.None));
     }
 
-    private static StreamThumbnailReader ReaderOver(byte[] file) => (offset, buffer, _) =>
+    private static RandomAccessReader ReaderOver(byte[] file) => (offset, buffer, _) =>
     {
         var count = (int)Math.Clamp(file.Length - offset, 0, buffer.Length);
         file.AsMemory((int)offset, count).CopyTo(buffer);

@@ -10,7 +10,7 @@ public sealed record VideoOrientation(int RotationDegrees);
 public static class Mp4Orientation
 {
     /// <summary>Поворот первой дорожки с изображением или <see langword="null"/>, если его нет в файле.</summary>
-    public static async Task<VideoOrientation?> ReadAsync(long length, StreamThumbnailReader readAt, CancellationToken cancellationToken)
+    public static async Task<VideoOrientation?> ReadAsync(long length, RandomAccessReader readAt, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(readAt);
         await foreach (var moov in BoxesAsync(readAt, 0, length, "moov", cancellationToken).ConfigureAwait(false))
@@ -36,7 +36,7 @@ public static class Mp4Orientation
         return null;
     }
 
-    private static async IAsyncEnumerable<(long Start, long End)> BoxesAsync(StreamThumbnailReader readAt, long start, long end,
+    private static async IAsyncEnumerable<(long Start, long End)> BoxesAsync(RandomAccessReader readAt, long start, long end,
         string type, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken)
     {
         var header = new byte[16];
@@ -60,7 +60,7 @@ public static class Mp4Orientation
         }
     }
 
-    private static async Task<bool> ReadExactlyAsync(StreamThumbnailReader readAt, long offset, Memory<byte> buffer, CancellationToken cancellationToken)
+    private static async Task<bool> ReadExactlyAsync(RandomAccessReader readAt, long offset, Memory<byte> buffer, CancellationToken cancellationToken)
     {
         for (var done = 0; done < buffer.Length;)
         {

@@ -102,7 +102,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>Offset-aware random-access reader over a local file.</summary>
-    private static StreamThumbnailReader CreateReaderFor(FileStream file)
+    private static RandomAccessReader CreateReaderFor(FileStream file)
         => async (offset, buffer, ct) =>
         {
             file.Position = offset;
