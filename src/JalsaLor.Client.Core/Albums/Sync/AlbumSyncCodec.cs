@@ -131,12 +131,12 @@ public static class AlbumSyncCodec
 
     private static bool ValidMediaKey(string key)
     {
-        if (!ValidText(key, 4096) || key[0] is '/' || key.Contains('\\') || VideoPrivate(key)
+        if (!ValidText(key, 4096) || key[0] is '/' || key.Contains('\\') || IsInternal(key)
             || key.Split('/').Any(part => part.Length is 0 || part is "." or ".."))
         {
             return false;
         }
-        static bool VideoPrivate(string path) => path == ".jalsalor" || path.StartsWith(".jalsalor/", StringComparison.Ordinal);
+        static bool IsInternal(string path) => path == ".jalsalor" || path.StartsWith(".jalsalor/", StringComparison.Ordinal);
         return new ObjectEntry(key, key[(key.LastIndexOf('/') + 1)..], false, 0, null, null).IsMedia;
     }
 

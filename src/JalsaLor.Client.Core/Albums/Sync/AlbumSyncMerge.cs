@@ -112,21 +112,21 @@ public static class AlbumSyncMerge
             var items = new List<AlbumSyncItem>();
             if (!deleted)
             {
-                var bestFacts = new List<ItemFact>();
+                var facts = new List<ItemFact>();
                 foreach (var node in albumNodes)
                 {
                     foreach (var operation in node.Value.Operations)
                     {
                         if (operation.Kind == AlbumSyncOperationKind.Upsert)
                             foreach (var item in operation.Items!)
-                                bestFacts.Add(new ItemFact(node, item.Key, item));
+                                facts.Add(new ItemFact(node, item.Key, item));
                         if (operation.Kind == AlbumSyncOperationKind.Remove)
                             foreach (var key in operation.Keys!)
-                                bestFacts.Add(new ItemFact(node, key, null));
+                                facts.Add(new ItemFact(node, key, null));
                     }
                 }
 
-                foreach (var keyGroup in bestFacts.GroupBy(fact => fact.Key, StringComparer.Ordinal))
+                foreach (var keyGroup in facts.GroupBy(fact => fact.Key, StringComparer.Ordinal))
                 {
                     var candidates = keyGroup.ToArray();
                     var best = candidates.Where(fact => !candidates.Any(other => other.Node.After(fact.Node))).ToArray();

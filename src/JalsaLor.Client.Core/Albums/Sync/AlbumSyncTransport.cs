@@ -16,7 +16,7 @@ public static class AlbumSyncTransport
         var listed = 0;
         do
         {
-            var page = await storage.ListAsync(new ObjectListRequest(".jalsalor/albums/v1/events/",
+            var page = await storage.ListAsync(new ObjectListRequest(AlbumSyncCodec.Root,
                 cursor, 200, true), token).ConfigureAwait(false);
             foreach (var item in page.Entries)
             {
@@ -33,8 +33,7 @@ public static class AlbumSyncTransport
                 {
                     throw new InvalidDataException("В каталоге есть неподдерживаемая запись.");
                 }
-                var max = item.Size;
-                if (max <= 0 || max > 262144)
+                if (item.Size <= 0 || item.Size > AlbumSyncCodec.MaximumBytes)
                 {
                     throw new InvalidDataException("Неверный размер записи каталога.");
                 }
@@ -103,7 +102,7 @@ public static class AlbumSyncTransport
         {
             var read = await input.ReadAsync(buffer, token).ConfigureAwait(false);
             if (read == 0) break;
-            if (output.Length + read > 262144)
+            if (output.Length + read > AlbumSyncCodec.MaximumBytes)
             {
                 throw new InvalidDataException("Запись каталога слишком велика.");
             }
