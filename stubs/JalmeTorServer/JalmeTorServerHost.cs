@@ -87,14 +87,14 @@ public static class JalmeTorServerHost
             var form = await request.ReadFormAsync();
             var deviceName = devices.Approve(form["user_code"].ToString());
             return deviceName is null
-                ? Page("Код не найден", "<p>Код не найден или срок его действия истёк. Запросите новый код в приложении.</p>", 404)
+                ? Page("Код не найден", "<p>Код не найден или срок его действия истёк. Запросите новый код в приложении.</p>", StatusCodes.Status404NotFound)
                 : Page("Устройство подключено", $"<p>Устройство «{Html(deviceName)}» подключено. Вернитесь в приложение.</p>");
         });
     }
 
     private static string Html(string value) => WebUtility.HtmlEncode(value);
 
-    private static IResult Page(string title, string body, int status = 200) => Results.Content(
+    private static IResult Page(string title, string body, int status = StatusCodes.Status200OK) => Results.Content(
         $"<!DOCTYPE html><html lang=\"ru\"><head><meta charset=\"utf-8\"><title>{title}</title></head><body><h1>{title}</h1>{body}</body></html>",
         "text/html; charset=utf-8", statusCode: status);
 }

@@ -275,8 +275,7 @@ public sealed class JalmeTorCloudStorage : IObjectStorage, IAsyncDisposable, ICl
         await RefreshTokensAsync(accessToken, cancellationToken).ConfigureAwait(false);
         using var retry = requestFactory();
         retry.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _tokens.AccessKey);
-        var retryResponse = await _http.SendAsync(retry, completion, cancellationToken).ConfigureAwait(false);
-        return retryResponse;
+        return await _http.SendAsync(retry, completion, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task RefreshTokensAsync(string failedAccessToken, CancellationToken cancellationToken)
