@@ -19,7 +19,7 @@ namespace JalsaLor.Desktop;
 
 public partial class MainWindow : Window
 {
-    private static readonly JsonSerializerOptions CloudDiagnosticJsonOptions = new() { WriteIndented = true };
+    private static readonly JsonSerializerOptions DiagnosticJsonOptions = new() { WriteIndented = true };
     private WindowPresentation? _windowPresentation;
     private readonly MainViewModel _viewModel;
 
@@ -38,7 +38,7 @@ public partial class MainWindow : Window
                 await Task.Delay(100);
                 var verification = CloudConnect.VerifyLayout();
                 var screenshotId = $"cloud-{width:0}-{state}";
-                SaveCloudScreenshot(CloudConnect, Path.Combine(directory, screenshotId + ".png"));
+                SaveScreenshot(CloudConnect, Path.Combine(directory, screenshotId + ".png"));
                 results.Add(new
                 {
                     Id = screenshotId,
@@ -61,7 +61,7 @@ public partial class MainWindow : Window
             {
                 throw new InvalidOperationException("Narrow cloud form did not stack.");
             }
-            SaveCloudScreenshot(
+            SaveScreenshot(
                 CloudConnect,
                 Path.Combine(directory, $"cloud-stacked-{constrainedWidth:0}.png"));
             results.Add(new { Id = $"stacked-{constrainedWidth:0}", stackedVerification });
@@ -73,12 +73,12 @@ public partial class MainWindow : Window
         _viewModel.ManagedCloudDeviceName = Environment.MachineName;
         _viewModel.ShowDiagnosticCloudState("idle");
         await Dispatcher.InvokeAsync(UpdateLayout, System.Windows.Threading.DispatcherPriority.Loaded);
-        SaveCloudScreenshot(this, Path.Combine(directory, "cloud-window.png"));
+        SaveScreenshot(this, Path.Combine(directory, "cloud-window.png"));
         await File.WriteAllTextAsync(Path.Combine(directory, "cloud-layout.json"),
-            JsonSerializer.Serialize(new { Ok = true, Results = results }, CloudDiagnosticJsonOptions));
+            JsonSerializer.Serialize(new { Ok = true, Results = results }, DiagnosticJsonOptions));
     }
 
-    private static void SaveCloudScreenshot(FrameworkElement element, string path)
+    private static void SaveScreenshot(FrameworkElement element, string path)
     {
         element.UpdateLayout();
         var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(
@@ -182,8 +182,7 @@ public partial class MainWindow : Window
                 ResizeMode,
                 MinWidth,
                 MinHeight);
-            var interop = new System.Windows.Interop.WindowInteropHelper(this);
-            var bounds = System.Windows.Forms.Screen.FromHandle(interop.Handle).Bounds;
+            var bounds = System.Windows.Forms.Screen.FromHandle(new System.Windows.Interop.WindowInteropHelper(this).Handle).Bounds;
             var transform = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice
                 ?? System.Windows.Media.Matrix.Identity;
             var desktopOffscreen = Environment.GetEnvironmentVariable("JALSALOR_UI_DIAGNOSTIC") == "1";
@@ -275,7 +274,7 @@ public partial class MainWindow : Window
                     throw new InvalidOperationException("Update action extends outside the card.");
                 }
             }
-            SaveCloudScreenshot(DesktopUpdatesView, Path.Combine(directory, name + ".png"));
+            SaveScreenshot(DesktopUpdatesView, Path.Combine(directory, name + ".png"));
             cases.Add(new { Name = name, Width = DesktopUpdatesView.ActualWidth, Height = DesktopUpdatesView.ActualHeight });
         }
         foreach (var width in new[] { 1280d, 1060d })
@@ -317,7 +316,7 @@ public partial class MainWindow : Window
         await File.WriteAllTextAsync(
             Path.Combine(directory, "updates-layout.json"),
             JsonSerializer.Serialize(
-                new { Ok = true, Results = cases }, CloudDiagnosticJsonOptions));
+                new { Ok = true, Results = cases }, DiagnosticJsonOptions));
     }
 
     private static System.Collections.Generic.IEnumerable<Button> UpdateButtons(
@@ -346,7 +345,7 @@ public partial class MainWindow : Window
         {
             var selectedOrder = _viewModel.SelectedFiles.ToArray();
             var selection = _viewModel.IsCardView
-                ? (System.Collections.IList)CardsList.SelectedItems
+                ? CardsList.SelectedItems
                 : ObjectsGrid.SelectedItems;
             selection.Clear();
             foreach (var item in selectedOrder)

@@ -26,7 +26,7 @@ public sealed class DesktopUpdateService : IDesktopUpdateService
         }
         var asset = update.TargetFullRelease;
         if (Path.GetFileName(asset.FileName) != asset.FileName
-            || !asset.FileName.StartsWith("JalmeTor.JalsaLor-", StringComparison.OrdinalIgnoreCase)
+            || !asset.FileName.StartsWith(PackageId + "-", StringComparison.OrdinalIgnoreCase)
             || !asset.FileName.EndsWith("-full.nupkg", StringComparison.OrdinalIgnoreCase))
             throw new IOException("Сервер предложил неподходящий пакет JalsaLor.");
         _candidate = update;

@@ -207,8 +207,8 @@ public sealed partial class MediaRangeServer : IDisposable
 
     private static async Task<string?> ReadHeadersAsync(NetworkStream stream, CancellationToken cancellationToken)
     {
-        const int MaxHeaders = 16384;
-        var result = new byte[MaxHeaders];
+        const int MaxHeaderBytes = 16384;
+        var result = new byte[MaxHeaderBytes];
         int count = 0;
         while (count < result.Length)
         {

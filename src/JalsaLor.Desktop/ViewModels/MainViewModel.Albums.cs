@@ -271,7 +271,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         AddToAlbumCommand = new AsyncRelayCommand(RunAddFilesToSelectedAlbum, () => !IsDemoMode && !_isManagedCloudConnecting && _selectedAlbum != null && SelectedFiles.Any(item => item.IsMedia && !item.IsFolder));
         RemoveFromAlbumCommand = new AsyncRelayCommand(RunRemoveSelectedAlbumMember, () => _selectedAlbumMember != null);
         DownloadPreviewCommand = new AsyncRelayCommand(RunDownloadPreview, () => !IsDemoMode && !_isManagedCloudConnecting && !IsPreviewLoading && !(PreviewEntry?.IsFolder ?? true) && HasPreviewSource);
-        CleanupAlbumLinksCommand = new AsyncRelayCommand(RunCleanupMissingAlbumFiles, () => !IsDemoMode && !_isManagedCloudConnecting && Albums.Any(album => album.HasMissingSources));
+        CleanupAlbumLinksCommand = new AsyncRelayCommand(RunCleanupAlbumLinks, () => !IsDemoMode && !_isManagedCloudConnecting && Albums.Any(album => album.HasMissingSources));
         Albums.CollectionChanged += OnAlbumsCollectionChanged;
         Connections.CollectionChanged += OnConnectionsCollectionChanged;
         SelectedFiles.CollectionChanged += (_, _) => { AddToAlbumCommand.NotifyCanExecuteChanged(); NotifyPreviewChoices(); };

@@ -182,8 +182,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // Предпросмотры не должны заново скачивать файл, который уже
             // сохранён пользователем.
             _localOriginals ??= new LocalOriginalIndex(Path.Combine(DataDirectory, "local-originals.json"));
-            if (Connections.FirstOrDefault(ct => ct.Id == connectionId) is { } by)
-                await _localOriginals.RememberAsync(by, entry, destination, transfer.CancellationToken);
+            if (Connections.FirstOrDefault(item => item.Id == connectionId) is { } connection)
+                await _localOriginals.RememberAsync(connection, entry, destination, transfer.CancellationToken);
             transfer.Complete();
             if (PreviewConnectionId == connectionId && PreviewEntry?.Key == entry.Key)
             {

@@ -400,8 +400,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     }
     private async Task UnmountDriveAsync()
     {
-        var connection = SelectedConnection;
-        await _mounts.UnmountAsync(connection.Id);
+        await _mounts.UnmountAsync(SelectedConnection.Id);
         OnPropertyChanged(nameof(DriveStatus));
         OnPropertyChanged(nameof(MountedConnectionIds));
         OnPropertyChanged(nameof(MountStatusText));

@@ -63,9 +63,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 if (albumMember is not null)
                 {
                     var session = await _sessions.OpenAsync(connectionId, cancellationToken);
-                    await using (var storageConnection = session.Storage)
+                    await using (var storage = session.Storage)
                     {
-                        var metadata = await storageConnection.GetMetadataAsync(item.Key, cancellationToken)
+                        var metadata = await storage.GetMetadataAsync(item.Key, cancellationToken)
                             ?? throw new FileNotFoundException("Оригинал недоступен. Проверьте его расположение и подключение хранилища.");
                         if (cancellationToken.IsCancellationRequested || SelectedAlbumMember?.Reference.Id != albumMember.Reference.Id || SelectedTabIndex != 1)
                             return;
@@ -99,12 +99,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 else if (item.IsVideo)
                 {
                     var session = await _sessions.OpenAsync(connectionId, cancellationToken);
-                    await using var storageConnection = session.Storage;
-                    var playback = await VideoPreviewCatalog.ResolveAsync(storageConnection, item, cancellationToken);
+                    await using var storage = session.Storage;
+                    var playback = await VideoPreviewCatalog.ResolveAsync(storage, item, cancellationToken);
                     _rangeServer ??= new MediaRangeServer(_sessions);
                     previewPath = _rangeServer.Register(connectionId, playback.Entry);
                     await using var reader = new RemoteRandomAccessReader(
-                        async ct => (IObjectStorage)(await _sessions.OpenAsync(connectionId, ct)).Storage,
+                        async ct => (await _sessions.OpenAsync(connectionId, ct)).Storage,
                         playback.Entry.Key,
                         playback.Entry.Size,
                         false);

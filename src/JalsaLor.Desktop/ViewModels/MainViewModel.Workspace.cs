@@ -85,11 +85,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         return RunAsync(DownloadPreviewAsync);
     }
-    private Task RunCleanupMissingAlbumFiles()
+    private Task RunCleanupAlbumLinks()
     {
         return RunAsync(CleanupAlbumLinksAsync);
     }
-    private bool CanCleanupMissingAlbumFiles()
+    private bool CanCleanupAlbumLinks()
     {
         return !IsBusy && HasMissingAlbumLinks;
     }

@@ -32,15 +32,15 @@ public partial class ManagedCloudConnectView : UserControl
         if (server.Height is < 44 or > 46 || device.Height is < 44 or > 46)
             throw new InvalidOperationException("Cloud input has excessive internal padding.");
 
-        var preferredGap = IsStacked ? code.Top - form.Bottom : code.Left - form.Right;
-        if (preferredGap < (IsStacked ? 19 : 27))
+        var gap = IsStacked ? code.Top - form.Bottom : code.Left - form.Right;
+        if (gap < (IsStacked ? 19 : 27))
             throw new InvalidOperationException("Cloud form columns overlap.");
         if (!IsStacked && card.Height > Math.Max(form.Height, code.Height) + 170)
             throw new InvalidOperationException("Cloud card stretches beyond its content.");
         return new
         {
             root = ActualWidth, rootHeight = ActualHeight, cardHeight = card.Height,
-            formWidth = form.Width, codeWidth = code.Width, gap = preferredGap, stacked = IsStacked
+            formWidth = form.Width, codeWidth = code.Width, gap, stacked = IsStacked
         };
     }
 
