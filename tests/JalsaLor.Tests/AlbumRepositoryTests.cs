@@ -63,7 +63,7 @@ public sealed class AlbumRepositoryTests
         await repository.SaveAsync(new MediaAlbum(Guid.NewGuid(), "Пропавший", DateTimeOffset.UtcNow, [Photo(gone, "c.jpg")]));
         var before = await File.ReadAllTextAsync(folder["albums.json"]);
 
-        var plan = await ((IAlbumRepository)repository).RemoveMissingConnectionsAsync(new HashSet<Guid> { kept });
+        var plan = await repository.RemoveMissingConnectionsAsync(new HashSet<Guid> { kept });
 
         Assert.Equal((2, 1, 2), (plan.RemovedReferences, plan.RemovedAlbums, plan.AffectedAlbums));
         var album = Assert.Single(await repository.ListAsync());

@@ -116,8 +116,7 @@ public sealed class AlbumSyncTests
         // A pending own event the catalogue does not hold yet: removing b.jpg and adding c.jpg. One the merge rejected is left out.
         var own = Event(device, 1, album, [created], new(AlbumSyncOperationKind.Remove, Keys: ["b.jpg"]), new(AlbumSyncOperationKind.Upsert, Items: [Item("c.jpg")]));
         Assert.Null(AlbumSyncPlanner.Plan(new AlbumSyncPlanningSnapshot(album, [projection], [new AlbumSyncProblem(own.Key, "rejected")], [created, own], media), device, null).Conflict);
-        var planned = AlbumSyncPlanner.Plan(new AlbumSyncPlanningSnapshot(album, [projection], [], [created, own], media), device, null);
-        var conflict = planned.Conflict!;
+        var conflict = AlbumSyncPlanner.Plan(new AlbumSyncPlanningSnapshot(album, [projection], [], [created, own], media), device, null).Conflict!;
         Assert.Equal([(AlbumSyncOperationKind.Remove, "b.jpg"), (AlbumSyncOperationKind.Upsert, "c.jpg")], conflict.Operations.Select(op => (op.Kind, op.Key!)));
         Assert.Equal(["a.jpg", "c.jpg"], conflict.Prepared!.Media.Select(item => item.Key));
 

@@ -29,10 +29,10 @@ public sealed class JalmeTorCloudConnectorTests
 
         var pkce = await Assert.ThrowsAsync<InvalidOperationException>(() =>
             connector.WaitForAuthorizationAsync(server.BaseUri, authorization with { CodeVerifier = "подделка" }));
-        var state = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+        var invalidToken = await Assert.ThrowsAsync<InvalidOperationException>(() =>
             connector.GetStateAsync(server.BaseUri, "not-a-token"));
 
         Assert.Equal("Сервер отклонил защищённое подтверждение PKCE.", pkce.Message);
-        Assert.Equal("JalmeTor Cloud: invalid_token", state.Message);
+        Assert.Equal("JalmeTor Cloud: invalid_token", invalidToken.Message);
     }
 }

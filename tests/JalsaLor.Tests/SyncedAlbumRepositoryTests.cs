@@ -12,7 +12,7 @@ public sealed class SyncedAlbumRepositoryTests : IDisposable
     {
         Id = Guid.NewGuid(), Name = "Семейный bucket", Endpoint = "https://s3.example.com", Bucket = "family"
     };
-    private readonly List<IDisposable> _devices = [];
+    private readonly List<IDisposable> _disposables = [];
     private readonly DemoStorageSessionProvider _sessions;
     private readonly AlbumSyncSource _source;
 
@@ -24,7 +24,7 @@ public sealed class SyncedAlbumRepositoryTests : IDisposable
 
     public void Dispose()
     {
-        _devices.ForEach(device => device.Dispose());
+        _disposables.ForEach(disposable => disposable.Dispose());
         _folder.Dispose();
     }
 
@@ -106,7 +106,7 @@ public sealed class SyncedAlbumRepositoryTests : IDisposable
     {
         var local = new FileAlbumRepository(Path.Combine(_folder.Path, name, "albums.json"));
         var device = new SyncedAlbumRepository(local, _folder[name], () => sources, _sessions.OpenAsync, () => []);
-        _devices.AddRange([device, local]);
+        _disposables.AddRange([device, local]);
         return device;
     }
 
